@@ -131,7 +131,7 @@ namespace ConfiguratorBKU3200D.ViewModels
         protected ConfigurationManager manager = new ConfigurationManager();
         protected SyncBuilderContext syncBuilderContext = new SyncBuilderContext();
         protected ConfigurationItemEditors editors = new ConfigurationItemEditors();
-        protected Modbus modbus = new Modbus();
+        protected Utils.Modbus modbus = new Utils.Modbus();
         protected BKUEnvironment bkuEnvironment = new BKUEnvironment();
         protected BlockFunction blockFunction = new BlockFunction();
 
@@ -741,7 +741,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     {
                         // Serial settings used for the unit: 19200 baud, no parity, 8 data bits,
                         // two stop bits.
-                        modbus.Open(new Modbus.Option(port.Name, 19200, Parity.None, 8, StopBits.Two));
+                        modbus.Open(new Utils.Modbus.Option(port.Name, 19200, Parity.None, 8, StopBits.Two));
                     }
                 }
                 catch (Exception e)
