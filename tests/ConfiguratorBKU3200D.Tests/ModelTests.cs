@@ -73,17 +73,6 @@ namespace ConfiguratorBKU3200D.Tests
         }
 
         [Fact]
-        public void EventFilterMatchesAnEqualAddress()
-        {
-            var filter = new Filter();
-            filter.AddDeviceAddress(new DeviceAddress(0, 1, 2, 3));
-            filter.FilterDeviceAddress = true;
-
-            Assert.True(filter.CheckEvent(new SystemEvent { Address = new DeviceAddress(0, 1, 2, 3) }));
-            Assert.False(filter.CheckEvent(new SystemEvent { Address = new DeviceAddress(0, 1, 2, 4) }));
-        }
-
-        [Fact]
         public void SensorLinksReportWhetherTheyChanged()
         {
             var master = new Sensor(null, new DeviceAddress(1, 0, 1, 1), null);

@@ -576,7 +576,7 @@ namespace ConfiguratorBKU3200D.ViewModels
             // GetBKU is expected to resolve every reported address; the result is used without a
             // null check.
             var toolTip = Configuration.GetBKU(progress.Address);
-            var function = progress.Function == Function.WRITE ? "Запись" : "Проверка";
+            var function = progress.Function == ConfigurationLoaderFunctions.LOAD ? "Запись" : "Проверка";
             var time = $"{toolTip.Type.Name} {toolTip.Number} {Enum.GetName(typeof(BKUMode), toolTip.Mode).ToLower()}";
             AddLog($"{time} {function} таблицы {progress.Table}");
         }

@@ -6,19 +6,6 @@ using ConfiguratorBKU3200D.Models;
 
 namespace ConfiguratorBKU3200D.ViewModels
 {
-    internal enum ConfTreeItemType
-    {
-        Configuration,
-        OutputGroup,
-        OutputNet,
-        OutputSystemUnit,
-        OutputUnit,
-        InputGroup,
-        InputNet,
-        InputSystemUnit,
-        InputUnit
-    }
-
     /// <summary>
     /// Identifies a tree node by kind, device address and number; Equals compares all three.
     /// </summary>

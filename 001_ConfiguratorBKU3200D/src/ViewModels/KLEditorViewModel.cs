@@ -232,9 +232,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 var requestDeviceTypeResult = this.SourceKL.Type;
                 var selectedSensorTypes = Conf.Setting.DeviceTypes.Where(i => requestDeviceTypeResult.Relations.Contains(i.Id));
 
-                var requestDeviceTypeResult2 = CommonFunction.RequestChooseItem(caption: "Выбор типа устройства",
-                                                    title: "Выберете тип для добавляемых адресов",
-                                                    list: selectedSensorTypes,
+                var requestDeviceTypeResult2 = CommonFunction.RequestChooseItem(title: "Выбор типа устройства",
+                                                    question: "Выберете тип для добавляемых адресов",
+                                                    items: selectedSensorTypes,
                                                     defaultValue: selectedSensorTypes.FirstOrDefault());
 
                 // Item1 is false when the user cancels the dialog; the add is then abandoned with

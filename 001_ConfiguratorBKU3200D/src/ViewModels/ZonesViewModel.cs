@@ -124,7 +124,7 @@ namespace ConfiguratorBKU3200D.ViewModels
 
         public ZonesViewModel():base()
         {
-            ((CollectionViewSource.GetDefaultView(Items) as ListCollectionView).CustomSort = sorter);
+            (CollectionViewSource.GetDefaultView(Items) as ListCollectionView).CustomSort = sorter;
             RemoveCommand = new RelayCommand(o => 
             {
                 if(o is IBuilderZoneItem) Remove(new[] { o as IBuilderZoneItem });
