@@ -67,6 +67,18 @@ namespace ConfiguratorBKU3200D
         {
             MainTabControl.SelectedIndex = FirmwareLoaderTabItem.TabIndex;
         }
+        private void ShowEventsTab(object sender, RoutedEventArgs e)
+        {
+            MainTabControl.SelectedIndex = EventsTabItem.TabIndex;
+        }
+
+        /// <summary>
+        /// Exit goes through Window_Closing, which asks to save.
+        /// </summary>
+        private void CloseWindow(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
 
         /// <summary>
         /// A plain Button does not open its ContextMenu on left click, so the menu is anchored to

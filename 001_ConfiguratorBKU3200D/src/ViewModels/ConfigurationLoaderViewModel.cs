@@ -217,6 +217,7 @@ namespace ConfiguratorBKU3200D.ViewModels
             CancelVerificationCommand = new RelayCommand(o => { CancelVerification(); });
             LoadAndVerificationCommand = new RelayCommand(async o => { await WriteAndVerificationData(); });
             LoadXMLFileCommand = new RelayCommand(async o => { LoadXMLFile(); });
+            ClearLogCommand = new RelayCommand(o => { ClearLog(); });
         }
 
         /// <summary>

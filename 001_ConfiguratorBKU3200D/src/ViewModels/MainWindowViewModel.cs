@@ -153,6 +153,7 @@ namespace ConfiguratorBKU3200D.ViewModels
 
                 if (EventReader != null) EventReader.DeviceAddress = selectedDeviceAddress;
                 if (FirmwareLoader != null) FirmwareLoader.DeviceAddress = selectedDeviceAddress;
+                if (LoaderReaderXML != null) LoaderReaderXML.DeviceAddress = selectedDeviceAddress;
                 if (ConfigurationLoader != null)
                     ConfigurationLoader.DeviceAddress = selectedDeviceAddress;
             }
