@@ -1,7 +1,9 @@
-// BKU.cs names ISensor through the alias Sensors; the two namespaces below are named by usings of
-// Configuration.cs and FirmwareData.cs and hold no types of this program.
+// BKU.cs names ISensor through the alias Sensors; the namespaces below are named by usings of
+// Configuration.cs, FirmwareData.cs and SensorsViewModel.cs and hold no types of this program.
 global using Sensors = ConfiguratorBKU3200D.Models;
 
 namespace ConfiguratorBKU3200D.Converters.DeviceTypes { }
 
 namespace ConfiguratorBKU3200D.ModbusExtension { }
+
+namespace ConfiguratorBKU3200D.EditWindows { }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ConfiguratorBKU3200D.Commands;
 using ConfiguratorBKU3200D.Models;
 using System.Windows.Input;
 using System.Windows;
@@ -90,6 +91,9 @@ namespace ConfiguratorBKU3200D.ViewModels
             DeviceAddress = info != null ? info.DeviceAddress : 1;
             Name = info?.Name ?? "Конфигурация";
             Description = info?.Description ?? String.Empty;
+
+            // The window passes itself as the parameter, so Apply can close it with a result.
+            ApplyCommand = new RelayCommand(o => Apply(o as Window));
         }
         
 
