@@ -522,7 +522,7 @@ namespace ConfiguratorBKU3200D.Utils
             var number = Byte.Parse(element.Attributes[ID]?.Value.ToString());
             var typeId = Int32.Parse(element.Attributes[TYPE]?.Value.ToString());            
             var description = element.Attributes[DESCRIPTION]?.Value.ToString();
-            var kl = configuration.AddKL(bku.Address.MainBKU, bku.Number, number, typeId);
+            var kl = configuration.AddKL(bku.Address.MainBKU, bku.Address.BKU, number, typeId);
 
             foreach (var node in element.ChildNodes)
             {
@@ -544,21 +544,9 @@ namespace ConfiguratorBKU3200D.Utils
             var typeId = Int32.Parse(element.Attributes[TYPE]?.Value.ToString());
             var description = element.Attributes[DESCRIPTION]?.Value.ToString();
 
-            // These defaults create a sensor with no name, zone, curtain or linked sensors. Those
-            // links are restored afterwards from the Locations, table and curtain sections.
-            string name = String.Empty;
-            int zoneNumber = 0;
-            int delugeVeil = 0;
-            int areaNumber = 0;
-            string masterSensor = String.Empty;
-            string secondSensor = String.Empty;
-            int externalOuput = 0;
-            byte port = 0;
-            byte secondPort = 0;
-
-            var sensor = configuration.AddSensor(kl.Address.MainBKU, kl.Address.BKU, kl.Number, number, typeId, name, port,
-                                                 zoneNumber, delugeVeil, areaNumber, masterSensor, secondSensor,
-                                                 port, externalOuput, secondPort);
+            // AddSensor's defaults create the sensor in zone 1, with no curtain or linked sensors.
+            // Those links are restored afterwards from the Locations, table and curtain sections.
+            var sensor = configuration.AddSensor(kl.Address.MainBKU, kl.Address.BKU, kl.Number, number, typeId, "", 0);
             configuration.SetSensorDescription(sensor.Address, description);
         }
 

@@ -334,8 +334,8 @@ namespace ConfiguratorBKU3200D.Utils
             string externalOuputTypeIdStr = element.Attributes[EXTERNAL_OUPUT_TYPE_ID]?.Value ?? String.Empty;
             string externalOuputZoneNumberString= element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER]?.Value ?? String.Empty;
             string externalOuputDelayString = element.Attributes[EXTERNAL_OUPUT_DELAY]?.Value ?? String.Empty;
-            // The zone number and delay are read as a pair here. The delay alone is read again
-            // just below, so a delay without a zone number still loads.
+            // The zone number and delay are read as a pair here. Each is also read on its own
+            // just below, so either one loads without the other.
             if (externalOuputZoneNumberString != String.Empty && externalOuputDelayString != String.Empty)
             {
                 externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value.ToString());
@@ -345,6 +345,8 @@ namespace ConfiguratorBKU3200D.Utils
                 externalOuputTypeId = byte.Parse(element.Attributes[EXTERNAL_OUPUT_TYPE_ID].Value.ToString());
             if (externalOuputDelayString != String.Empty)
                 externalOuputDelay = int.Parse(element.Attributes[EXTERNAL_OUPUT_DELAY].Value.ToString());
+            if (externalOuputZoneNumberString != String.Empty)
+                externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value.ToString());
             string externalInputTypeString = element.Attributes[EXTERNAL_INPUT_TYPE]?.Value ?? String.Empty;
             string externalInputTypeIdStr = element.Attributes[EXTERNAL_INPUT_TYPE_ID]?.Value ?? String.Empty;
             string externalInputZoneNumberString = element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER]?.Value ?? String.Empty;

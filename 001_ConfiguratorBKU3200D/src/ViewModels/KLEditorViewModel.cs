@@ -335,7 +335,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                                           1,
                                           selectionZoneResult.Value,
                                           this.Conf.Setting.ZoneSettings.DefaultExtinguishmentDelay,
-                                          this.Conf.Setting.ZoneSettings.DefaultExtinguishmentDelay,
+                                          this.Conf.Setting.ZoneSettings.DefaultReductionDelay,
                                           "");
                                   }
 
