@@ -7,13 +7,14 @@ namespace ConfiguratorBKU3200D.Tests
 {
     /// <summary>
     /// Test helper: the unit's registers as plain memory behind IModbus. Reads return the stored
-    /// values, writes store theirs and are logged in order; AfterCall, given the start address of
-    /// each call once it is served, lets a test play what the unit changes in reply.
+    /// values, writes store theirs, and both are logged in order; AfterCall, given the start
+    /// address of each call once it is served, lets a test play what the unit changes in reply.
     /// </summary>
     class RegisterMemory : IModbus
     {
         public readonly ushort[] Registers = new ushort[65536];
         public readonly List<(byte Slave, ushort Start, ushort[] Data)> Writes = new List<(byte, ushort, ushort[])>();
+        public readonly List<(ushort Start, ushort Count)> Reads = new List<(ushort, ushort)>();
         public Action<ushort> AfterCall;
 
         public event Utils.Modbus.ConnectionEstablishedHandler Established { add { } remove { } }
@@ -25,6 +26,7 @@ namespace ConfiguratorBKU3200D.Tests
 
         public ushort[] SafeReadHoldingRegister(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
+            Reads.Add((startAddress, numberOfPoints));
             var data = Registers.Skip(startAddress).Take(numberOfPoints).ToArray();
             AfterCall?.Invoke(startAddress);
             return data;
