@@ -1,5 +1,6 @@
 using ConfiguratorBKU3200D.Models;
 using ConfiguratorBKU3200D.Utils;
+using OfficeOpenXml;
 using System;
 using System.IO;
 using System.Linq;
@@ -42,6 +43,26 @@ namespace ConfiguratorBKU3200D.Tests
             File.WriteAllText(file, text, Encoding.UTF8);
 
             Assert.ThrowsAny<Exception>(() => EventDescriptionRepository.Load(file));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void EventsExportToAnExcelSheet()
+        {
+            var file = Path.GetTempFileName() + ".xlsx";
+            ConfigurationDataExportImport.ExportSystemEventsToExcel(new[]
+            {
+                new SystemEvent { Id = 17, Description = "Включение питания", Address = new DeviceAddress(0, 1, 2, 3),
+                                  CreationDateTime = new DateTime(2024, 3, 15, 14, 29, 59), Zone = 300, User = 7 },
+            }, file);
+
+            using (var package = new ExcelPackage(new FileInfo(file)))
+            {
+                var sheet = package.Workbook.Worksheets["События"];
+                Assert.Equal("ID", sheet.Cells[1, 1].Text);
+                Assert.Equal(new[] { "17", "Включение питания", "15-03-24 14:29:59", "", "0.1.2.3", "300", "7" },
+                    Enumerable.Range(1, 7).Select(i => sheet.Cells[2, i].Text));
+            }
             File.Delete(file);
         }
 
