@@ -24,9 +24,9 @@ namespace ConfiguratorBKU3200D.Models
             Number = number;
         }
 
-        public void AddSlaveSensor(Sensor sensor) => Sensor.Add(slaveSensors, sensor.Address, sensor);
+        public void AddSlaveSensor(Sensor sensor) => slaveSensors[sensor.Address] = sensor;
         public void RemoveSlaveSensor(Sensor sensor) => slaveSensors.Remove(sensor.Address);
-        public void AddMasterZone(Zone zone) => Sensor.Add(masterZones, zone.Number, zone);
+        public void AddMasterZone(Zone zone) => masterZones[zone.Number] = zone;
         public void RemoveMasterZone(Zone zone) => masterZones.Remove(zone.Number);
 
         public bool ContainsSlaveSensors(ISensor sensor) => slaveSensors.ContainsKey(sensor.Address);

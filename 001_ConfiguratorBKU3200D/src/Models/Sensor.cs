@@ -95,7 +95,7 @@ namespace ConfiguratorBKU3200D.Models
         /// <summary>
         /// Adds the link unless it is already there.
         /// </summary>
-        internal static bool Add<TKey, TValue>(SortedDictionary<TKey, TValue> links, TKey key, TValue value)
+        protected static bool Add<TKey, TValue>(SortedDictionary<TKey, TValue> links, TKey key, TValue value)
         {
             if (links.ContainsKey(key))
             {

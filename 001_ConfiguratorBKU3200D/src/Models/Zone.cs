@@ -34,16 +34,16 @@ namespace ConfiguratorBKU3200D.Models
             ReductionDelay = reductionDelay;
         }
 
-        public void AddSensor(Sensor sensor) => Sensor.Add(sensors, sensor.Address, sensor);
+        public void AddSensor(Sensor sensor) => sensors[sensor.Address] = sensor;
 
         /// <summary>
         /// A sensor that is not in the zone is ignored.
         /// </summary>
         public void RemoveSensor(ISensor sensor) => sensors.Remove(sensor.Address);
 
-        public void AddMasterSensor(Sensor sensor) => Sensor.Add(masterSensors, sensor.Address, sensor);
+        public void AddMasterSensor(Sensor sensor) => masterSensors[sensor.Address] = sensor;
         public void RemoveMasterSensor(Sensor sensor) => masterSensors.Remove(sensor.Address);
-        public void AddDelugeVeil(DelugeVeil delugeVeil) => Sensor.Add(delugeVeils, delugeVeil.Number, delugeVeil);
+        public void AddDelugeVeil(DelugeVeil delugeVeil) => delugeVeils[delugeVeil.Number] = delugeVeil;
         public void RemoveDelugeVeil(DelugeVeil delugeVeil) => delugeVeils.Remove(delugeVeil.Number);
 
         public bool ContainsSensor(ISensor sensor) => sensors.ContainsKey(sensor.Address);
