@@ -362,7 +362,8 @@ internal class Configuration : IConfiguration
 
     public void CopySensor(DeviceAddress oldAddress, DeviceAddress newAddress)
     {
-        GetSourceSensor(oldAddress);
+        Sensor sourceSensor = GetSourceSensor(oldAddress);
+        AddSensor(newAddress.MainBKU, newAddress.BKU, newAddress.KL, newAddress.Sensor, sourceSensor.Type.Id, sourceSensor.ExternalOuputTypeString, sourceSensor.ExternalOuputTypeId, sourceSensor.ExternalOuputZoneNumber, sourceSensor.ExternalOuputDelay, sourceSensor.Zone, sourceSensor.Description, sourceSensor.ExternalInputTypeString, sourceSensor.ExternalInputTypeId, sourceSensor.ExternalInputZoneNumber, sourceSensor.ExternalInputDelayReductionTime);
     }
 
     public void RemoveKL(DeviceAddress address)

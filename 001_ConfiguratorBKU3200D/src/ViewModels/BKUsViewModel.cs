@@ -244,8 +244,8 @@ namespace ConfiguratorBKU3200D.ViewModels
 
         protected void BKURemoved(IBKU bku)
         {
-            // Only slaves of the currently shown main unit are handled. Every other unit is
-            // ignored.
+            // Only slaves of the currently shown main unit, and that unit itself, are handled.
+            // Every other unit is ignored.
             if(SourceBKU != null &&
                bku.Mode == BKUMode.SLAVE &&
                SourceBKU.Address == bku.Address.MainBKUA)
@@ -262,6 +262,10 @@ namespace ConfiguratorBKU3200D.ViewModels
                 item.Address = null;
                 item.Image = null;
                 item.IsVisible = false;
+            }
+            else if (SourceBKU != null && SourceBKU.Address == bku.Address)
+            {
+                SourceBKU = null;
             }
 
         }

@@ -151,7 +151,7 @@ namespace ConfiguratorBKU3200D.ViewModels
         public string requestExternalInputTypeResultToString = "";
         public int requestExternalInputZoneNumberResult;
         public byte requestExternalInputDelayReductionTimeResult;
-        public string discription;
+        public string discription = "";
         protected IKL sourceKL;
 
         private void SensorRemoved(ISensor sensor)

@@ -109,6 +109,9 @@ namespace ConfiguratorBKU3200D.ViewModels
         /// <param name="bku"></param>
         private void BKURemoved(IBKU bku)
         {
+            // Slave units are not listed here; ClearBKU removes them before their master.
+            if (bku.Mode == BKUMode.SLAVE)
+                return;
             // First() throws if the unit is not listed. The freed number goes back to FreeBKUs,
             // where the view sorts it through the custom sorter.
             BKUs.Remove(BKUs.Where(i => i.Value.Equals(bku)).First());
