@@ -1,7 +1,6 @@
 // A small replacement of the NModbus surface that Utils/Modbus.cs calls, written for this project
 // because no registry serves NModbus: RTU framing, CRC-16, timeouts and retries over a serial port.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -26,7 +25,7 @@ namespace Modbus.IO
         public int Retries { get; set; }
         public int WaitToRetryMilliseconds { get; set; }
         /// <summary>
-        /// Time allowed for the whole reply, in milliseconds.
+        /// The longest wait for the next bytes of a reply, in milliseconds, as SerialPort.ReadTimeout.
         /// </summary>
         public int ReadTimeout { get; set; } = 1000;
         public int WriteTimeout { get; set; } = 1000;
@@ -65,15 +64,15 @@ namespace Modbus.IO
             // Bytes left over from an earlier, failed exchange must not be taken for this reply.
             serialPort.DiscardInBuffer();
             serialPort.WriteTimeout = WriteTimeout;
+            serialPort.ReadTimeout = ReadTimeout;
             serialPort.Write(request, 0, request.Length);
 
-            var watch = Stopwatch.StartNew();
             var reply = new byte[replyLength];
-            Read(serialPort, reply, 0, 2, watch);
+            Read(serialPort, reply, 0, 2);
             // An exception reply is address, function | 0x80, exception code and CRC.
             var exception = reply[1] == (request[1] | 0x80);
             var length = exception ? 5 : replyLength;
-            Read(serialPort, reply, 2, length - 2, watch);
+            Read(serialPort, reply, 2, length - 2);
 
             if (Crc(reply, length - 2) != (reply[length - 2] | reply[length - 1] << 8))
                 throw new IOException("Reply CRC error");
@@ -87,16 +86,12 @@ namespace Modbus.IO
         }
 
         /// <summary>
-        /// Reads count bytes before ReadTimeout has passed since the request was sent.
+        /// Reads count bytes; the port throws TimeoutException when no byte comes within ReadTimeout.
         /// </summary>
-        private void Read(SerialPort serialPort, byte[] buffer, int offset, int count, Stopwatch watch)
+        private static void Read(SerialPort serialPort, byte[] buffer, int offset, int count)
         {
             while (count > 0)
             {
-                var left = ReadTimeout - (int)watch.ElapsedMilliseconds;
-                if (left <= 0)
-                    throw new TimeoutException("No reply within the read timeout");
-                serialPort.ReadTimeout = left;
                 var read = serialPort.Read(buffer, offset, count);
                 offset += read;
                 count -= read;
