@@ -1,7 +1,9 @@
 using ConfiguratorBKU3200D.Models;
 using ConfiguratorBKU3200D.Utils;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ConfiguratorBKU3200D.Tests
@@ -29,6 +31,17 @@ namespace ConfiguratorBKU3200D.Tests
             }
             Assert.Equal(new byte[] { 9 | 0x80, 9 }, tables);
             Assert.Equal(areas.SelectMany(a => new[] { (byte)a.Number, (byte)a.NumberStarts }), data);
+        }
+
+        [Fact]
+        public async Task ADescriptionLongerThanAPacketIsRefused()
+        {
+            // Descriptions are never split, so one that cannot fit a packet has nowhere to go.
+            var zone = new Zone(1, 1, 30, 0) { Description = new string('а', 250) };
+            var job = Task.Run(() => ConfiguratioinConverter.ConvertZoneDescriptions(new[] { zone }));
+
+            Assert.Same(job, await Task.WhenAny(job, Task.Delay(5000)));
+            await Assert.ThrowsAsync<IOException>(() => job);
         }
     }
 }

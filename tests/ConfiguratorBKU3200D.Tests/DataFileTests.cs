@@ -67,6 +67,24 @@ namespace ConfiguratorBKU3200D.Tests
         }
 
         [Fact]
+        public void StartupTableImportNamesAnAddressCellStoredAsNumber()
+        {
+            var file = Path.GetTempFileName() + ".xlsx";
+            using (var package = new ExcelPackage())
+            {
+                var sheet = package.Workbook.Worksheets.Add("Таблица запусков");
+                sheet.Cells[2, 1].Value = 5;
+                sheet.Cells[2, 2].Value = "1.0.1.2";
+                package.SaveAs(new FileInfo(file));
+            }
+
+            // The file is read whole before the configuration is touched.
+            var error = Assert.Throws<FormatException>(() => ConfigurationDataExportImport.ImportStartupTableFromExcel(null, file));
+            Assert.Contains("5", error.Message);
+            File.Delete(file);
+        }
+
+        [Fact]
         public void FirmwareCrcIsStandardCrc32()
         {
             Assert.Equal(0xCBF43926u, CRC.Calculate(Encoding.ASCII.GetBytes("123456789")));

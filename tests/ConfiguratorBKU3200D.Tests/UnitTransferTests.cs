@@ -77,6 +77,25 @@ namespace ConfiguratorBKU3200D.Tests
             Assert.Equal(new double[] { 0, 1, 2 }, done);
         }
 
+        [Fact]
+        public void XMLreaderStopsAtAPacketTheUnitHasNotReady()
+        {
+            var unit = new RegisterMemory();
+            new ushort[] { 0, 500, 4 }.CopyTo(unit.Registers, 418);
+            // Packet 1 lacks the "packet ready" bit.
+            unit.AfterCall = start =>
+            {
+                if (start == 417)
+                {
+                    unit.Registers[420] = (ushort)(unit.Registers[417] == 1 ? 4 : 5);
+                    unit.Registers[422] = (ushort)(unit.Registers[417] < 2 ? 240 : 20);
+                }
+            };
+
+            Assert.Throws<IOException>(() => new XMLreader().XMLRead(new XMLreaderOptions { Modbus = unit }));
+            Assert.Equal(new ushort[] { 0, 1 }, unit.Writes.Select(w => w.Data[0]));
+        }
+
         class SyncProgress<T> : IProgress<T>
         {
             private readonly Action<T> report;

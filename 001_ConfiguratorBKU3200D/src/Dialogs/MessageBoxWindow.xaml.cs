@@ -21,7 +21,7 @@ namespace ConfiguratorBKU3200D.Dialogs
 
         /// <summary>
         /// Blocks until the dialog closes. The result stays MessageBoxResult.None if the window is
-        /// closed by the title bar rather than a button.
+        /// closed by the title bar rather than a button, except for YesNo, where that means No.
         /// </summary>
         public new static MessageBoxResult Show(string title, string text, MessageBoxButton buttons = MessageBoxButton.OK)
         {
@@ -43,6 +43,7 @@ namespace ConfiguratorBKU3200D.Dialogs
                 case MessageBoxButton.YesNo:
                     messageBox.YesButton.Content = "Да";
                     messageBox.CancelButton.Visibility = Visibility.Collapsed;
+                    messageBox.Result = MessageBoxResult.No;
                     break;
                 case MessageBoxButton.YesNoCancel:
                     messageBox.YesButton.Content = "Да";
@@ -59,6 +60,7 @@ namespace ConfiguratorBKU3200D.Dialogs
             switch (Buttons)
             {
                 case MessageBoxButton.OK:
+                case MessageBoxButton.OKCancel:
                     Result = MessageBoxResult.OK;
                     break;
                 case MessageBoxButton.YesNoCancel:

@@ -423,11 +423,13 @@ internal class Configuration : IConfiguration
 
             // The per-system limits on external outputs and inputs come from the first BKU setting
             // in the list, whatever the type of this BKU. Sensors are counted only within the same
-            // main BKU and only if they have the same device type.
+            // main BKU, slaves included, only if they have the same device type, and only for an
+            // external output or external input type.
             BKUTypeSetting defaultBKUTypeSetting = Setting.BKUSettings.FirstOrDefault();
             DeviceAddress bKUA = new DeviceAddress(mainBKUNum, 0, 0, 0);
-            ISensor[] outputSensors = Sensors.Where(p => p.Address.BKUA.ToString() == bKUA.ToString() && p.Type.Id == type).ToArray();
-            ISensor[] array = Sensors.Where(p => p.Address.BKUA.ToString() == bKUA.ToString() && p.Type.Id == type).ToArray();
+            SensorTypeSetting sensorTypeSetting = Setting.GetDeviceTypeInfo(type).Setting as SensorTypeSetting ?? Setting.DefaultSensorTypeSetting;
+            ISensor[] outputSensors = Sensors.Where(p => sensorTypeSetting.IsExternalOutput && p.Address.MainBKUA == bKUA && p.Type.Id == type).ToArray();
+            ISensor[] array = Sensors.Where(p => sensorTypeSetting.IsExternal && p.Address.MainBKUA == bKUA && p.Type.Id == type).ToArray();
             // Example: if MaxNumberExternalOuput is 50 and this main BKU already holds 50 sensors
             // of this type, the add is refused.
             if (outputSensors.Length >= defaultBKUTypeSetting.MaxNumberExternalOuput || array.Length >= defaultBKUTypeSetting.MaxNumberExternalInput)
@@ -435,6 +437,8 @@ internal class Configuration : IConfiguration
                 throw new IOException("Некоректный файл конфигурации,  на систему допустимо не более 50 МКП-СА и Р и не более 50 МC-СА!");
             }
 
+            // A missing zone number throws here, before the sensor is registered anywhere.
+            GetSourceZone(zone);
             Sensor sensor = new Sensor(kL, new DeviceAddress(mainBKUNum, bkuNum, klNum, sensorNum), Setting.GetDeviceTypeInfo(type))
             {
                 Zone = zone,
@@ -451,9 +455,7 @@ internal class Configuration : IConfiguration
             kL.AddSensor(sensor);
             sensors.Add(sensor.Address, sensor);
             // The new sensor already has Zone set, so AttachSensorToZone removes it from that same
-            // zone and adds it back. The result is that it is registered with its zone. A missing
-            // zone number throws here, after the sensor has already been added to the KL and to
-            // the sensors map.
+            // zone and adds it back. The result is that it is registered with its zone.
             AttachSensorToZone(zone, sensor.Address);
             info.Version++;
             Dispatcher?.Invoke(delegate
@@ -832,11 +834,11 @@ internal class Configuration : IConfiguration
 
         Sensor sourceSensor = GetSourceSensor(mAddress);
         Sensor sourceSensor2 = GetSourceSensor(sAddress);
-        // The master is removed from the initiator set even if it still has other slaves, because
-        // the set holds addresses, not counts.
+        // The master leaves the initiator set only with its last slave, because the set holds
+        // addresses, not counts.
         if (sourceSensor.RemoveSlaveSensor(sourceSensor2) && sourceSensor2.RemoveMasterSensor(sourceSensor))
         {
-            if (mSensorsBKU.ContainsKey(sourceSensor.KL.BKU.Address))
+            if (sourceSensor.CountSlaveSensors == 0 && mSensorsBKU.ContainsKey(sourceSensor.KL.BKU.Address))
             {
                 mSensorsBKU[sourceSensor.KL.BKU.Address].Remove(sourceSensor.Address);
             }
@@ -898,7 +900,7 @@ internal class Configuration : IConfiguration
     {
         Zone zone = GetSourceZone(zoneNumber);
         Sensor sensor = GetSourceSensor(sensorAddress);
-        if ((sensor.Type.Setting as SensorTypeSetting).IsExternal)
+        if ((sensor.Type.Setting as SensorTypeSetting ?? Setting.DefaultSensorTypeSetting).IsExternal)
         {
             sensor.RemoveSlaveZone(zone);
             zone.RemoveMasterSensor(sensor);

@@ -90,16 +90,16 @@ namespace ConfiguratorBKU3200D.Utils
                     var header = worksheet.Cells[row, 1].Value;
                     if (header != null)
                     {
-                        // A non-text cell gives null after the "as string" cast, and Trim then
-                        // throws before any change is made.
+                        // A cell that holds no address, such as a number, makes FromString throw
+                        // before any change is made.
                         DeviceAddress attachTo = DeviceAddress.FromString(
-                            (header as string).Trim(), false);
+                            header.ToString().Trim(), false);
                         for (int column = WORKSHEET_START_COLUMN + 1;
                             column <= worksheet.Dimension.End.Column && worksheet.Cells[row, column].Value != null;
                             column++)
                         {
                             DeviceAddress attached = DeviceAddress.FromString(
-                                (worksheet.Cells[row, column].Value as string).Trim(), 
+                                worksheet.Cells[row, column].Value.ToString().Trim(), 
                                 false);
                             addingPairs.Add(new KeyValuePair<DeviceAddress, DeviceAddress>(attachTo, attached));
                         }

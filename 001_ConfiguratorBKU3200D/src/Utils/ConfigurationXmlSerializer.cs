@@ -480,7 +480,9 @@ namespace ConfiguratorBKU3200D.Utils
             switch (mode)
             {
                 case BKUMode.MASTER:
-                    IBKU master = configuration.AddMasterBKU(id, typeId);
+                    // SerializeBKU wraps a single controller in a master element that is no unit
+                    // of its own, so that wrapper adds nothing.
+                    IBKU master = element.FirstChild?.Attributes?[MODE]?.Value == BKUMode.SINGLE.ToString() ? null : configuration.AddMasterBKU(id, typeId);
                     foreach (var node in element.ChildNodes)
                     {
                         DeserializeBKU((XmlNode)node, configuration, master);

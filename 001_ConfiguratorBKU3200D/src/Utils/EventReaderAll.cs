@@ -53,8 +53,8 @@ namespace ConfiguratorBKU3200D.Utils
                         continue;
                     }
 
-                    // A failed read gives null, which counts as 0 here. That reports null and
-                    // stops the whole view model.
+                    // A null reply counts as 0 here, which reports null and stops the whole view
+                    // model. A failed read throws instead, and the catch below waits and retries.
                     ushort readCountEvent = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, option.ReadCountEventAddress, 1)?[0] ?? 0;
 
                     // ErrorCode (0xFFFA by default) means the count is not valid right now. The

@@ -138,9 +138,6 @@ namespace ConfiguratorBKU3200D.Utils
                         // progress with repeats.
                         if (i == 0)
                             option.Progress?.Report(new ProgressResport(option.Data.Length, transmittedByteCount, $"Сбой при отправке {numPack} пакета данных. Ошибка: {ex.Message}"));
-                    }
-                    finally
-                    {
                         // Runs after each failed attempt while i is still the attempt index, so
                         // the exception comes after 52 failed attempts.
                         if (i > 50) throw new IOException("Сбой передачи данных");

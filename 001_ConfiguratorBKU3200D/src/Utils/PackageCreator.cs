@@ -68,8 +68,8 @@ namespace ConfiguratorBKU3200D.Utils
                     Part part = storage[pos];
 
                     // A header plus one delimiter must fit in an empty package, or the part could
-                    // never be placed.
-                    if (part.Header.Length + delimeter >= packageSize)
+                    // never be placed. With no delimiter a part is never split, so it must fit whole.
+                    if (part.Header.Length + delimeter >= packageSize || delimeter == 0 && part.Header.Length + part.Data.Length > packageSize)
                         throw new IOException("Invalid data size or very small packageSize");
 
                     // Space left in bytes; packageSize is in bytes even though each package

@@ -59,6 +59,8 @@ namespace ConfiguratorBKU3200D.Utils
                     break;
                 Thread.Sleep(400);
             }
+            if ((data[2] & 4) != 4)
+                throw new IOException("Файл конфигурации не готов к чтению");
 
             // размер файла
             int dataSize = 0;
@@ -89,8 +91,8 @@ namespace ConfiguratorBKU3200D.Utils
                 option.Modbus.SafeWriteSingleRegisters(option.DeviceAddress, option.RequestPacketXMLMBAdres, index);
                 data = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, option.ReadInfoXMLMBAdres, option.ReadInfoXMLMBAdresSize);
 
-                // A packet whose status lacks bits 2 and 0 is skipped without retry, leaving zeros
-                // in its slot of the saved file.
+                // A packet whose status lacks bits 2 and 0 ends the read, so no file with a
+                // missing packet is saved.
                 if ((data[2] & 4) == 4 && (data[2] & 1) == 1) // файл *ТАК ЧИТАТЬ НАДО* &
                 {
                     // проверяем на 240 байт, если 240 байт то все ок, если меньше то нужно дополнительный пакет запросить
@@ -127,6 +129,8 @@ namespace ConfiguratorBKU3200D.Utils
 
                     option.Progress?.Report(new ProgressResport((double)enumerator.Length, index));
                 }
+                else
+                    throw new IOException($"Пакет {index} файла конфигурации не готов");
             }
 
             // The file is written only if the user confirms the dialog; cancelling discards the

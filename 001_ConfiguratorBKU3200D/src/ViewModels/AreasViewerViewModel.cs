@@ -95,9 +95,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     int start = this.configuration.Setting.RangeAreas.From;
                     int end = this.configuration.Setting.RangeAreas.To;
-                    // Creates a hidden row for every number Enumerable.Range yields from these two
-                    // values, so zone events can index items directly.
-                    foreach (var item in Enumerable.Range(start, end))
+                    // Creates a hidden row for every number from start to end, so zone events can
+                    // index items directly.
+                    foreach (var item in Enumerable.Range(start, end - start + 1))
                     {
                         BuilderAreaItemViewModel builderItem = new BuilderAreaItemViewModel() { IsVisible = false };
                         items[item] = builderItem;

@@ -87,7 +87,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     // Min and Max throw if BKUSettings is empty.
                     int begin = configuration.Setting.BKUSettings.Select(i => i.RangeBKUs.From).Min();
                     int end = configuration.Setting.BKUSettings.Select(i => i.RangeBKUs.To).Max();
-                    foreach (int index in Enumerable.Range(begin, end))
+                    foreach (int index in Enumerable.Range(begin, end - begin + 1))
                     {
                         var item = new DeviceControlViewModel()
                         {

@@ -95,7 +95,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     var to = configuration.Setting.RangeDelugeVeils.To;
 
                     // заполняем пустыми "парашами"
-                    foreach (int i in Enumerable.Range(from, to))
+                    foreach (int i in Enumerable.Range(from, to - from + 1))
                     {
                         BuilderDelugeVeilItemViewModel model = new BuilderDelugeVeilItemViewModel { IsVisible = false };
                         items[i] = model;

@@ -305,13 +305,17 @@ namespace ConfiguratorBKU3200D.ViewModels
         }
 
         /// <summary>
-        /// Stops only the latest-events read, then turns the other two buttons back on.
+        /// Stops the read on the shared token, whichever mode runs it, then turns all three
+        /// buttons back on.
         /// </summary>
         private void Stop()
         {
             tokenSource?.Cancel();
             tokenSource = null;
             IsRead = false;
+            IsReadAll = false;
+            IsReadWihtParameters = false;
+            ReadButtonTextIsEnabled = true;
             ReadAllButtonTextIsEnabled = true;
             ReadWihtParametersTextIsEnabled = true;
         }

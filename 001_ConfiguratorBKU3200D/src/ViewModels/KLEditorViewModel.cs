@@ -206,9 +206,9 @@ namespace ConfiguratorBKU3200D.ViewModels
 
                 var range0 = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
                 var range1 = indicatorsInKL.Max();
-                // Enumerable.Range takes a count, not an end, so range1 is used as a count; with
-                // From=1 and Max=4 this checks 1..4 and reports a gap if, say, 3 is absent.
-                var isExistGap = Enumerable.Range(range0, range1).Except(indicatorsInKL).Any();
+                // Checks From through the highest number; with From=1 and Max=4 this checks 1..4
+                // and reports a gap if, say, 3 is absent.
+                var isExistGap = Enumerable.Range(range0, range1 - range0 + 1).Except(indicatorsInKL).Any();
                 if (isExistGap)
                 {
                     MessageBoxWindow.Show("Ошибка добавление АУ", "Набор АУ не должен содержать промежутки в адресах после операции добавления.");
@@ -246,9 +246,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 //логика добавления МКП
                 if (requestDeviceTypeResult2.Item2.Name == "МКП-СА и Р")
                 {
-                    // Counts devices of the chosen type under the same main BKU; both this count
-                    // and the number being added are compared with MaxNumberExternalOuput.
-                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length <= addSensorSetting.MaxNumberExternalOuput && addedItems.Length <= addSensorSetting.MaxNumberExternalOuput)
+                    // Counts devices of the chosen type under the same main BKU; that count plus
+                    // the number being added may not exceed MaxNumberExternalOuput.
+                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalOuput)
                     {                        
                         var outputTypeInfoCollection = this.Conf.Setting.ExternalOuputType;
 
@@ -279,7 +279,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     // Same limit check as for outputs, using MaxNumberExternalInput for input
                     // modules.
-                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length <= addSensorSetting.MaxNumberExternalInput && addedItems.Length <= addSensorSetting.MaxNumberExternalInput)                    {
+                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalInput)                    {
                        
                         var requestExternalImputTypeResult = CommonFunction.RequestChooseItem<IExternalInputTypeInfo>
                            ("Выбор типа логического входа",
@@ -387,12 +387,12 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (this.SourceKL.Type.Id == (int)KLTypeId.BKI)
             {
                 // Remaining numbers after removal; DefaultIfEmpty below makes removing every
-                // indicator give count 0, so the check passes.
+                // indicator give an empty span, so the check passes.
                 var indicatorsInKL = this.SourceKL.Sensors.Select(i => i.Number).Except(removeItems.Select(i => i.Value.Number));
 
                 var range0 = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
-                var range1 = indicatorsInKL.DefaultIfEmpty(0).Max();
-                var isExistGap = Enumerable.Range(range0, range1).Except(indicatorsInKL).Any();
+                var range1 = indicatorsInKL.DefaultIfEmpty(range0 - 1).Max();
+                var isExistGap = Enumerable.Range(range0, range1 - range0 + 1).Except(indicatorsInKL).Any();
                 if (isExistGap)
                 {
                     MessageBoxWindow.Show("Ошибка удаления АУ", "Набор АУ не должен содержать промежутки в адресах после операции удаления.");

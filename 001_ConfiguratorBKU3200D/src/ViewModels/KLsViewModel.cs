@@ -53,7 +53,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     int from = configuration.Setting.BKUSettings.Select(i => i.RangeKLs.From).Min();
                     int to = configuration.Setting.BKUSettings.Select(i => i.RangeKLs.To).Max();
-                    foreach (int i in Enumerable.Range(from, to))
+                    foreach (int i in Enumerable.Range(from, to - from + 1))
                     {
                         // One hidden tile is made per number and reused for the lifetime of this
                         // configuration. Modules are shown or hidden by filling or blanking a

@@ -270,7 +270,8 @@ namespace ConfiguratorBKU3200D.ViewModels
                 OnPropertyChanged("StartLoadButonText");
                 return;
             }
-            if (FirmwareInfo == null)
+            // FirmwareInfo is shared with OpenXML; only a validated firmware has Info.
+            if (FirmwareInfo?.Info == null)
             {
                 MessageBoxWindow.Show("Загрузка прошивки", "Выберете файл прошивки!", MessageBoxButton.OK);
                 OnPropertyChanged("StartLoadButonText");
@@ -279,6 +280,12 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (Loading)
             {
                 MessageBoxWindow.Show("Загрузка прошивки", "Загрузка прошивки уже выполняется!", MessageBoxButton.OK);
+                OnPropertyChanged("StartLoadButonText");
+                return;
+            }
+            if (Reading)
+            {
+                MessageBoxWindow.Show("Загрузка прошивки", "Чтение файла конфигурации уже выполняется!", MessageBoxButton.OK);
                 OnPropertyChanged("StartLoadButonText");
                 return;
             }
@@ -387,7 +394,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                 OnPropertyChanged("StartLoadButonText");
                 return;
             }
-            if (FirmwareInfo == null)
+            if (FirmwareInfo == null || FirmwareInfo.Info != null)
             {
                 MessageBoxWindow.Show("Загрузка файла конфигурации", "Выберете файл конфигурации", MessageBoxButton.OK);
                 OnPropertyChanged("StartLoadButonText");
@@ -396,6 +403,13 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (Loading)
             {
                 MessageBoxWindow.Show("Загрузка файла конфигурации", "Загрузка файла конфигурации уже выполняется!", MessageBoxButton.OK);
+                OnPropertyChanged("StartLoadButonText");
+                return;
+            }
+            // A cancelled read-back re-enables this button before its task has ended.
+            if (Reading)
+            {
+                MessageBoxWindow.Show("Загрузка файла конфигурации", "Чтение файла конфигурации уже выполняется!", MessageBoxButton.OK);
                 OnPropertyChanged("StartLoadButonText");
                 return;
             }
@@ -464,6 +478,14 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (Reading)
             {
                 MessageBoxWindow.Show("Чтение файла конфигурации", "Чтение файла конфигурации уже выполняется!", MessageBoxButton.OK);
+                OnPropertyChanged("StartReadButonText");
+                return;
+            }
+            // Neither upload disables this button for its whole run: a cancelled one re-enables it
+            // at once, and the firmware upload never disables it.
+            if (Loading)
+            {
+                MessageBoxWindow.Show("Чтение файла конфигурации", "Загрузка уже выполняется!", MessageBoxButton.OK);
                 OnPropertyChanged("StartReadButonText");
                 return;
             }

@@ -184,9 +184,10 @@ namespace ConfiguratorBKU3200D.ViewModels
             catch (Exception e)
             {
                 MessageBoxWindow.Show("Чтения файла описания устройств", $"Ошибка чтения файла описания устройтсв ({ e.Message })");
-                // Shutdown does not stop the constructor. The code after it still runs against
-                // whatever settings were read.
+                // Shutdown does not stop the constructor, and the code after it needs the
+                // settings, so the constructor ends here.
                 Application.Current.Shutdown();
+                return;
             }
 
             try
@@ -498,6 +499,12 @@ namespace ConfiguratorBKU3200D.ViewModels
         }
         private async void LoadConfiguration()
         {
+            // As in CreateConfiguration, unsaved changes are dropped only after the user agrees.
+            if (manager.IsExist && !manager.IsSaved() &&
+                MessageBoxWindow.Show("Загрузка конфигурации",
+                                      "При загрузке конфигурации все изменения \n текущей будут потеряны. Загрузить конфигурацию?",
+                                      MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+
             if (CommonFunction.RequestOpenFile("xml files (*.xml)|*.xml", out var fileName))
             {
                 OnBusy("Загрузка конфигурации..");
@@ -685,10 +692,10 @@ namespace ConfiguratorBKU3200D.ViewModels
 
                 if (result == MessageBoxResult.Yes)
                 {
-                    // A save that fails or is cancelled inside SaveConfiguration still goes on to
-                    // shutdown.
+                    // A save that fails or is cancelled inside SaveConfiguration leaves the
+                    // application running.
                     await SaveConfiguration(false);
-                    Application.Current.Shutdown();
+                    if (manager.IsSaved()) Application.Current.Shutdown();
                 }
                 else if (result == MessageBoxResult.No)
                 {

@@ -163,8 +163,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 }
                 bkuType = chooseResult.Item2;
                 OnBusy("Добавление БКУ...");
-                // The additions run on a worker thread, so the BKUAdded handlers that modify bound
-                // collections run there as well.
+                // The additions run on a worker thread; the configuration raises BKUAdded through
+                // its dispatcher, so the handlers that modify bound collections run on the UI
+                // thread.
                 await Task.Run(() =>
                 {
                     foreach (var item in addedItems)

@@ -232,7 +232,8 @@ namespace ConfiguratorBKU3200D.ViewModels
             {
                 OnBusy("Подождите");
                 // Copies to the chosen number with the other address parts set to zero. It runs
-                // off the UI thread, and the BKUAdded handler can then run there too.
+                // off the UI thread; the BKUAdded handler runs on the UI thread through the
+                // configuration's dispatcher.
                 await System.Threading.Tasks.Task.Run(() => Configuration.CopyBKU(item.Address, new DeviceAddress(requestNewNumber.Item2.Value, 0, 0, 0)));
             }
             catch (Exception e)

@@ -99,11 +99,10 @@ namespace ConfiguratorBKU3200D.ViewModels
                     var toSensorCount = configuration.Setting.KLSettings
                         .Select(i => i.RangeSensors.To).Max();
 
-                    // Range takes a count here too, so the keys run from the smallest From for
-                    // count Max(To) values. With From = 1 and To = 127 that gives keys 1..127.
+                    // The keys run from the smallest From to the largest To, e.g. 1..127.
                     // SensorAdded, SensorRemoved and SelectedSensor index items by sensor number
                     // and throw KeyNotFoundException for a number outside these keys.
-                    foreach (var i in Enumerable.Range(fromSensorCount, toSensorCount))
+                    foreach (var i in Enumerable.Range(fromSensorCount, toSensorCount - fromSensorCount + 1))
                     {
                         var itemControl = new DeviceControlViewModel
                         {
@@ -298,11 +297,8 @@ namespace ConfiguratorBKU3200D.ViewModels
                 var currentNumbers = SourceKL.Sensors.Select(i => i.Number).Union( new List<int> { requestNewNumber.Item2.Value});
                 var numberFrom = (sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
                 var numberTo = currentNumbers.Max();
-                // Enumerable.Range takes a start and a count, not an end, so this checks numbers
-                // from numberFrom through numberFrom + numberTo - 1. With From = 1 and a maximum
-                // of 5 that is 1..5; with From = 0 and a maximum of 5 it is 0..4, and number 5 is
-                // never checked.
-                var count = Enumerable.Range(numberFrom, numberTo).Except(currentNumbers).Count();
+                // Checks every number from numberFrom through numberTo, e.g. 1..5.
+                var count = Enumerable.Range(numberFrom, numberTo - numberFrom + 1).Except(currentNumbers).Count();
                 if (count != 0)
                 {
                     MessageBoxWindow.Show("Ошибка добавление АУ", "Набор АУ не должен содержать промежутки в адресах после операции добавления.", MessageBoxButton.OK);
@@ -354,9 +350,8 @@ namespace ConfiguratorBKU3200D.ViewModels
                 if (currentNumbers.Any())
                 {
                     var numberTo = currentNumbers.Max();
-                    // As in Copy, the second argument is a count. The upper end of the gap check
-                    // is From + max - 1, not max.
-                    count = Enumerable.Range(numberFrom, numberTo).Except(currentNumbers).Count();
+                    // As in Copy, the gap check runs from From through the highest number left.
+                    count = Enumerable.Range(numberFrom, numberTo - numberFrom + 1).Except(currentNumbers).Count();
                 }
                 if (count != 0)
                 {

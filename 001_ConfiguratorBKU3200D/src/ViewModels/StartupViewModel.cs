@@ -374,7 +374,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 AttachedSensors.Remove(attachedSensors[sSensor.Address]);
                 attachedSensors.Remove(sSensor.Address);
 
+                // It comes back unticked, so the next add does not bind it again unasked.
                 allSensors[sSensor.Address].IsVisible = true;
+                allSensors[sSensor.Address].IsSelected = false;
             }
         }
 

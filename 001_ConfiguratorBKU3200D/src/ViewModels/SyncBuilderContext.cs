@@ -178,9 +178,14 @@ namespace ConfiguratorBKU3200D.ViewModels
 				OnPropertyChanged(nameof(Configuration));
 
 				// Nulling the top selections cascades to slave BKU, KL, sensor and zone through
-				// their setters.
+				// their setters. A selection made with no configuration has null ancestors, so
+				// each level is nulled on its own too.
 				SelectedMainBKU = null;
+				SelectedSlaveBKU = null;
+				SelectedKL = null;
+				SelectedSensor = null;
 				SelectedArea = null;
+				SelectedZone = null;
 				SelectedDelugeVeil = null;
             }
 		}

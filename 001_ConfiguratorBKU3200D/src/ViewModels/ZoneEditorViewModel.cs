@@ -273,8 +273,8 @@ namespace ConfiguratorBKU3200D.ViewModels
             try
             {
                 OnBusy("Добавление зависимых адресных устройств...");
-                // The configuration calls run off the UI thread. Any events they raise arrive on
-                // that worker thread, and the handlers above change bound collections from there.
+                // The configuration calls run off the UI thread. The events they raise go through
+                // the configuration's dispatcher, so the handlers above run on the UI thread.
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     foreach (var item in addedItems)

@@ -166,9 +166,8 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (selectedItems.FirstOrDefault() == null) return;
             try
             {
-                // Enumerable.Range takes (start, count), so To is used as the count here. With
-                // From = 1 and To = 8 the list holds ids 1..8.
-                var areas = Enumerable.Range(Configuration.Setting.RangeAreas.From, Configuration.Setting.RangeAreas.To)
+                // From = 1 and To = 8 give ids 1..8.
+                var areas = Enumerable.Range(Configuration.Setting.RangeAreas.From, Configuration.Setting.RangeAreas.To - Configuration.Setting.RangeAreas.From + 1)
                     .Select(areaId => 
                     {
                         var isExist = Configuration.ContainsArea(areaId);
@@ -176,18 +175,20 @@ namespace ConfiguratorBKU3200D.ViewModels
                     }).OrderBy(i => i.Id).OrderByDescending(i => i.IsExist);
                 var requestAreaResult = CommonFunction.RequestChooseItem("Выбор области", "Выберете область:", areas, areas.FirstOrDefault());
                 if (!requestAreaResult.Item1) return;
+                // The numbers are taken first: each move raises ZoneToAreaAttached on the UI
+                // thread, which can refill the pooled rows with other zones.
+                var numbers = selectedItems.Select(i => i.Number).ToArray();
                 OnBusy("Подождите");
-                // The configuration changes run off the UI thread. The ZoneToAreaAttached and
-                // ZoneAdded handlers then raise on that worker thread and update the pooled items
-                // there.
+                // The configuration changes run off the UI thread; the configuration raises its
+                // events through the dispatcher, so the handlers update the pooled items there.
                 await Task.Run(() =>
                 {
                     // Picking an id that has no area yet creates that area before any zone is
                     // attached to it.
                     if (!requestAreaResult.Item2.IsExist) Configuration.AddArea(requestAreaResult.Item2.Id, 1, "");
-                    foreach(var item in selectedItems)
+                    foreach(var number in numbers)
                     {
-                        Configuration.AttachZoneToArea(item.Number, requestAreaResult.Item2.Id);
+                        Configuration.AttachZoneToArea(number, requestAreaResult.Item2.Id);
                     }
                 });
             }
@@ -240,15 +241,17 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             if (selectedItems.FirstOrDefault() == null) return;
             // The whole selection is removed after a single confirmation. Each removal raises
-            // ZoneRemoved, which frees that zone's slot.
+            // ZoneRemoved, which frees that zone's slot and can refill the page with other zones,
+            // so the numbers are taken first.
             if (MessageBoxWindow.Show("Удаление устройств", "Удалить выбранные устройства", MessageBoxButton.YesNo) == MessageBoxResult.No) return;
+            var numbers = selectedItems.Select(i => i.Number).ToArray();
             try {
                 OnBusy("Подождите");
                 await Task.Run(() =>
                 {
-                    foreach (var item in selectedItems)
+                    foreach (var number in numbers)
                     {
-                        Configuration.RemoveZone(item.Number);
+                        Configuration.RemoveZone(number);
                     }
                 });
             }
