@@ -50,17 +50,7 @@ namespace ConfiguratorBKU3200D.Tests
         [Fact]
         public void XMLreaderRequestsThePacketsInOrderAndReadsEachWhole()
         {
-            var unit = new RegisterMemory();
-            // 500 bytes are ready: two packets of 240 bytes and one of 20.
-            new ushort[] { 0, 500, 4 }.CopyTo(unit.Registers, 418);
-            unit.AfterCall = start =>
-            {
-                if (start == 417)
-                {
-                    unit.Registers[420] = 5;
-                    unit.Registers[422] = (ushort)(unit.Registers[417] < 2 ? 240 : 20);
-                }
-            };
+            var unit = UnitWithXMLFile(notReadyPacket: -1);
             var done = new List<double>();
             var lastPacket = new SyncProgress<ProgressResport>(r =>
             {
@@ -80,20 +70,29 @@ namespace ConfiguratorBKU3200D.Tests
         [Fact]
         public void XMLreaderStopsAtAPacketTheUnitHasNotReady()
         {
+            var unit = UnitWithXMLFile(notReadyPacket: 1);
+
+            Assert.Throws<IOException>(() => new XMLreader().XMLRead(new XMLreaderOptions { Modbus = unit }));
+            Assert.Equal(new ushort[] { 0, 1 }, unit.Writes.Select(w => w.Data[0]));
+        }
+
+        /// <summary>
+        /// 500 bytes are ready: two packets of 240 bytes and one of 20. Each requested packet is
+        /// marked ready (status 5) except notReadyPacket, which lacks the "packet ready" bit.
+        /// </summary>
+        static RegisterMemory UnitWithXMLFile(int notReadyPacket)
+        {
             var unit = new RegisterMemory();
             new ushort[] { 0, 500, 4 }.CopyTo(unit.Registers, 418);
-            // Packet 1 lacks the "packet ready" bit.
             unit.AfterCall = start =>
             {
                 if (start == 417)
                 {
-                    unit.Registers[420] = (ushort)(unit.Registers[417] == 1 ? 4 : 5);
+                    unit.Registers[420] = (ushort)(unit.Registers[417] == notReadyPacket ? 4 : 5);
                     unit.Registers[422] = (ushort)(unit.Registers[417] < 2 ? 240 : 20);
                 }
             };
-
-            Assert.Throws<IOException>(() => new XMLreader().XMLRead(new XMLreaderOptions { Modbus = unit }));
-            Assert.Equal(new ushort[] { 0, 1 }, unit.Writes.Select(w => w.Data[0]));
+            return unit;
         }
 
         class SyncProgress<T> : IProgress<T>
