@@ -75,15 +75,12 @@ namespace NETFrameworkInstaller
         /// <returns>バージョン</returns>
         public int GetNETFrameworkVersion()
         {
-            string ver = string.Empty;
-
             try
             {
                 // Dots are stripped before parsing, so "4.5.51209" becomes 4551209; RequireVersion
                 // must be given in the same dotless form. A missing key gives null and throws,
                 // while a missing value falls back to "0".
-                ver = Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\", "Version", "0").ToString().Replace(".", "")).ToString();
-                return Convert.ToInt32(ver);
+                return Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\", "Version", "0").ToString().Replace(".", ""));
             }
             catch
             {
