@@ -24,7 +24,7 @@ namespace ConfiguratorBKU3200D.Models
         public IEnumerable<IKL> KLs => kls.Values;
         protected SortedDictionary<int, IBKU> bkus = new SortedDictionary<int, IBKU>();
         public IEnumerable<IBKU> BKUs => bkus.Values;
-        public IEnumerable<Sensors.ISensor> Sensors
+        public IEnumerable<ISensor> Sensors
         {
             get
             {

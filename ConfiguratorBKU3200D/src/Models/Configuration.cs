@@ -145,7 +145,6 @@ internal class Configuration : IConfiguration
     protected IBKU AddBKU(int bkuNum, int type, BKUMode mode, string description = "")
     {
         DeviceAddress deviceAddress = new DeviceAddress(bkuNum, 0, 0, 0);
-        string text = mode.ToString();
         // Master and single BKUs share the mainBKUs map, keyed by the address (bkuNum,0,0,0), so a
         // number can be used only once among them.
         if (mainBKUs.ContainsKey(deviceAddress))
@@ -157,7 +156,7 @@ internal class Configuration : IConfiguration
         {
             Description = description
         };
-        if (text != "SLAVE")
+        if (mode != BKUMode.SLAVE)
         {
             bKU = new BKU(deviceAddress, mode, Setting.GetDeviceTypeInfo(type))
             {
@@ -203,19 +202,19 @@ internal class Configuration : IConfiguration
             throw new IOException($"{bKU} не поддерживает более {bKUTypeSetting.RangeBKUs.Count} дочерних БКУ");
         }
 
-        DeviceAddress deviceAddress2 = new DeviceAddress(mainBKUNum, bkuNum, 0, 0);
-        BKU bKU2 = new BKU(deviceAddress2, BKUMode.SLAVE, Setting.GetDeviceTypeInfo(type))
+        DeviceAddress slaveAddress = new DeviceAddress(mainBKUNum, bkuNum, 0, 0);
+        BKU slaveBKU = new BKU(slaveAddress, BKUMode.SLAVE, Setting.GetDeviceTypeInfo(type))
         {
             Description = description
         };
-        bKU.AddBKU(bKU2);
-        slaveBKUs.Add(bKU2.Address, bKU2);
+        bKU.AddBKU(slaveBKU);
+        slaveBKUs.Add(slaveBKU.Address, slaveBKU);
         info.Version++;
         Dispatcher?.Invoke(delegate
         {
-            this.BKUAdded?.Invoke(bKU2);
+            this.BKUAdded?.Invoke(slaveBKU);
         });
-        return bKU2;
+        return slaveBKU;
     }
 
     public void RemoveBKU(DeviceAddress address)
@@ -339,9 +338,9 @@ internal class Configuration : IConfiguration
             case BKUMode.SLAVE:
                 {
                     iBKU = AddSlaveBKU(newAddress.MainBKU, newAddress.BKU, sourceBKU.Type.Id, sourceBKU.Description);
-                    foreach (IKL kL2 in sourceBKU.KLs)
+                    foreach (IKL kL in sourceBKU.KLs)
                     {
-                        CopyKL(kL2.Address, new DeviceAddress(newAddress.MainBKU, newAddress.BKU, kL2.Number, 0));
+                        CopyKL(kL.Address, new DeviceAddress(newAddress.MainBKU, newAddress.BKU, kL.Number, 0));
                     }
 
                     break;
@@ -370,12 +369,11 @@ internal class Configuration : IConfiguration
     {
         if (kls.ContainsKey(address))
         {
-            KL value = kls[address];
             KL kL = kls[address];
-            GetSourceBKU(address.BKUA).RemoveKL(value.Number);
+            GetSourceBKU(address.BKUA).RemoveKL(kL.Number);
             // ClearKL removes every sensor through RemoveSensor, and that looks up the parent KL
             // in kls. So the KL stays in the map until its sensors are gone.
-            ClearKL(kls[kL.Address]);
+            ClearKL(kL);
             kls.Remove(address);
             info.Version++;
             Dispatcher?.Invoke(delegate
@@ -429,10 +427,10 @@ internal class Configuration : IConfiguration
             DeviceAddress bKUA = new DeviceAddress(mainBKUNum, 0, 0, 0);
             SensorTypeSetting sensorTypeSetting = Setting.GetDeviceTypeInfo(type).Setting as SensorTypeSetting ?? Setting.DefaultSensorTypeSetting;
             ISensor[] outputSensors = Sensors.Where(p => sensorTypeSetting.IsExternalOutput && p.Address.MainBKUA == bKUA && p.Type.Id == type).ToArray();
-            ISensor[] array = Sensors.Where(p => sensorTypeSetting.IsExternal && p.Address.MainBKUA == bKUA && p.Type.Id == type).ToArray();
+            ISensor[] inputSensors = Sensors.Where(p => sensorTypeSetting.IsExternal && p.Address.MainBKUA == bKUA && p.Type.Id == type).ToArray();
             // Example: if MaxNumberExternalOuput is 50 and this main BKU already holds 50 sensors
             // of this type, the add is refused.
-            if (outputSensors.Length >= defaultBKUTypeSetting.MaxNumberExternalOuput || array.Length >= defaultBKUTypeSetting.MaxNumberExternalInput)
+            if (outputSensors.Length >= defaultBKUTypeSetting.MaxNumberExternalOuput || inputSensors.Length >= defaultBKUTypeSetting.MaxNumberExternalInput)
             {
                 throw new IOException("Некоректный файл конфигурации,  на систему допустимо не более 50 МКП-СА и Р и не более 50 МC-СА!");
             }
@@ -472,12 +470,11 @@ internal class Configuration : IConfiguration
     {
         if (sensors.ContainsKey(address))
         {
-            Sensor value = sensors[address];
             Sensor sensor = sensors[address];
             // The sensor is taken off its KL first. ClearSensor then needs the sensor still in the
             // sensors map, because the Detach calls look it up by address. Only after that is it
             // removed from the map.
-            GetSourceKL(address.KLA).RemoveSensor(value.Number);
+            GetSourceKL(address.KLA).RemoveSensor(sensor.Number);
             ClearSensor(sensor);
             sensors.Remove(address);
             info.Version++;
@@ -832,21 +829,21 @@ internal class Configuration : IConfiguration
             throw new IOException("Адреса не могут быть одинаковыми");
         }
 
-        Sensor sourceSensor = GetSourceSensor(mAddress);
-        Sensor sourceSensor2 = GetSourceSensor(sAddress);
+        Sensor masterSensor = GetSourceSensor(mAddress);
+        Sensor slaveSensor = GetSourceSensor(sAddress);
         // The master leaves the initiator set only with its last slave, because the set holds
         // addresses, not counts.
-        if (sourceSensor.RemoveSlaveSensor(sourceSensor2) && sourceSensor2.RemoveMasterSensor(sourceSensor))
+        if (masterSensor.RemoveSlaveSensor(slaveSensor) && slaveSensor.RemoveMasterSensor(masterSensor))
         {
-            if (sourceSensor.CountSlaveSensors == 0 && mSensorsBKU.ContainsKey(sourceSensor.KL.BKU.Address))
+            if (masterSensor.CountSlaveSensors == 0 && mSensorsBKU.ContainsKey(masterSensor.KL.BKU.Address))
             {
-                mSensorsBKU[sourceSensor.KL.BKU.Address].Remove(sourceSensor.Address);
+                mSensorsBKU[masterSensor.KL.BKU.Address].Remove(masterSensor.Address);
             }
 
             info.Version++;
             Dispatcher?.Invoke(delegate
             {
-                this.SensorToSensorDetached?.Invoke(sourceSensor, sourceSensor2);
+                this.SensorToSensorDetached?.Invoke(masterSensor, slaveSensor);
             });
         }
     }
@@ -939,14 +936,12 @@ internal class Configuration : IConfiguration
     {
         // Slave BKUs are removed before the KLs. Each removal raises its own BKURemoved event, so
         // listeners see children go before the parent.
-        IBKU[] array = bku.BKUs.ToArray();
-        foreach (IBKU iBKU in array)
+        foreach (IBKU iBKU in bku.BKUs.ToArray())
         {
             RemoveBKU(iBKU.Address);
         }
 
-        IKL[] array2 = bku.KLs.ToArray();
-        foreach (IKL iKL in array2)
+        foreach (IKL iKL in bku.KLs.ToArray())
         {
             RemoveKL(iKL.Address);
         }
@@ -954,8 +949,7 @@ internal class Configuration : IConfiguration
 
     private void ClearKL(KL kl)
     {
-        ISensor[] array = kl.Sensors.ToArray();
-        foreach (ISensor iSensor in array)
+        foreach (ISensor iSensor in kl.Sensors.ToArray())
         {
             RemoveSensor(iSensor.Address);
         }
@@ -967,29 +961,25 @@ internal class Configuration : IConfiguration
         // Detach methods, so both ends of every link are updated and every detach raises its own
         // event and version bump.
         GetSourceZone(sensor.Zone).RemoveSensor(sensor);
-        ISensor[] array = sensor.SlaveSensors.ToArray();
-        foreach (ISensor iSensor in array)
+        foreach (ISensor slaveSensor in sensor.SlaveSensors.ToArray())
         {
             // The sensor is master here, so DetachSensorToSensor also removes it from the
             // initiator set of its BKU in mSensorsBKU.
-            DetachSensorToSensor(sensor.Address, iSensor.Address);
+            DetachSensorToSensor(sensor.Address, slaveSensor.Address);
         }
 
-        IZone[] array2 = sensor.SlaveZones.ToArray();
-        foreach (IZone iZone in array2)
+        foreach (IZone iZone in sensor.SlaveZones.ToArray())
         {
             DetachZoneToExternalSensor(sensor.Address, iZone.Number);
         }
 
-        ISensor[] array3 = sensor.MasterSensors.ToArray();
-        foreach (ISensor iSensor2 in array3)
+        foreach (ISensor masterSensor in sensor.MasterSensors.ToArray())
         {
             // Here the sensor is the slave, so the other sensor is passed as master.
-            DetachSensorToSensor(iSensor2.Address, sensor.Address);
+            DetachSensorToSensor(masterSensor.Address, sensor.Address);
         }
 
-        IDelugeVeil[] array4 = sensor.MasterDelugeVeils.ToArray();
-        foreach (IDelugeVeil iDelugeVeil in array4)
+        foreach (IDelugeVeil iDelugeVeil in sensor.MasterDelugeVeils.ToArray())
         {
             DetachSensorToDelugeVeil(iDelugeVeil.Number, sensor.Address);
         }
@@ -997,14 +987,12 @@ internal class Configuration : IConfiguration
 
     private void ClearDelugeVeil(DelugeVeil delugeVeil)
     {
-        ISensor[] array = delugeVeil.SlaveSensors.ToArray();
-        foreach (ISensor iSensor in array)
+        foreach (ISensor iSensor in delugeVeil.SlaveSensors.ToArray())
         {
             DetachSensorToDelugeVeil(delugeVeil.Number, iSensor.Address);
         }
 
-        IZone[] array2 = delugeVeil.MasterZones.ToArray();
-        foreach (IZone iZone in array2)
+        foreach (IZone iZone in delugeVeil.MasterZones.ToArray())
         {
             DetachDelugeVeilToZone(iZone.Number, delugeVeil.Number);
         }
@@ -1017,8 +1005,7 @@ internal class Configuration : IConfiguration
     /// </summary>
     private void ClearArea(Area area)
     {
-        IZone[] array = area.Zones.ToArray();
-        foreach (IZone iZone in array)
+        foreach (IZone iZone in area.Zones.ToArray())
         {
             RemoveZone(iZone.Number);
         }
@@ -1028,8 +1015,7 @@ internal class Configuration : IConfiguration
     {
         // The lists are copied to arrays first because each call below changes the collection
         // being iterated.
-        ISensor[] array = zone.Sensors.ToArray();
-        foreach (ISensor sensor in array)
+        foreach (ISensor sensor in zone.Sensors.ToArray())
         {
             zone.RemoveSensor(sensor);
             // Moving the sensor to zone 1 goes through AttachSensorToZone, which reads sensor.Zone
@@ -1039,14 +1025,12 @@ internal class Configuration : IConfiguration
             AttachSensorToZone(1, sensor.Address);
         }
 
-        ISensor[] array2 = zone.MasterSensors.ToArray();
-        foreach (ISensor iSensor in array2)
+        foreach (ISensor iSensor in zone.MasterSensors.ToArray())
         {
             DetachZoneToExternalSensor(iSensor.Address, zone.Number);
         }
 
-        IDelugeVeil[] array3 = zone.DelugeVeils.ToArray();
-        foreach (IDelugeVeil iDelugeVeil in array3)
+        foreach (IDelugeVeil iDelugeVeil in zone.DelugeVeils.ToArray())
         {
             DetachDelugeVeilToZone(zone.Number, iDelugeVeil.Number);
         }

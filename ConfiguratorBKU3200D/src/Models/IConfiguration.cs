@@ -188,7 +188,7 @@ namespace ConfiguratorBKU3200D.Models {
         int SetSensorExternalOuputZoneNumber(DeviceAddress address, int zonenumber);
         int SetSensorExternalInputDelayReductionTime(DeviceAddress address, byte reductionTime);
         int SetSensorExternalInputZoneNumber(DeviceAddress address, int zonenumber);
-        int SetSensorExternalOuputDelay(DeviceAddress address, int zonenumber);
+        int SetSensorExternalOuputDelay(DeviceAddress address, int delay);
 
         int SetAreaNumberStarts(int areaNum, int numberStarts);
         int SetZoneExtinguishmentDelay(int zoneNum, int extinguishmentDelay);

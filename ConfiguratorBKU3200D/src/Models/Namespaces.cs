@@ -1,6 +1,5 @@
-// BKU.cs names ISensor through the alias Sensors; the namespaces below are named by usings of
-// Configuration.cs, FirmwareData.cs and SensorsViewModel.cs and hold no types of this program.
-global using Sensors = ConfiguratorBKU3200D.Models;
+// The namespaces below are named by usings of Configuration.cs, FirmwareData.cs and
+// SensorsViewModel.cs and hold no types of this program.
 
 namespace ConfiguratorBKU3200D.Converters.DeviceTypes { }
 

@@ -49,18 +49,17 @@ namespace ConfiguratorBKU3200D.Models
 
 
             // Combines bytes 12 to 14 into a 24-bit value. Bits 13 to 17 hold ukz, bits 8 to 12
-            // hold xl, and bits 0 to 7 hold adr. Because the bit ranges overlap, bits 13 and 14
-            // feed both ukz and adr.
-            int intMach = (eventData[12] << 16) |
+            // hold xl, and bits 0 to 7 hold adr.
+            int packedAddress = (eventData[12] << 16) |
                           (eventData[13] << 8) |
                           eventData[14] & 0xff;
 
             int ukz = 0;
             int xl = 0;
             int adr = 0;
-            ukz = (intMach >> 13) & 0x1f;
-            xl = (intMach >> 8) & 0x1f;
-            adr = intMach & 0xff;
+            ukz = (packedAddress >> 13) & 0x1f;
+            xl = (packedAddress >> 8) & 0x1f;
+            adr = packedAddress & 0xff;
 
             return new SystemEvent
             {
