@@ -70,15 +70,15 @@ namespace Modbus.IO
             var reply = new byte[replyLength];
             Read(serialPort, reply, 0, 2);
             // An exception reply is address, function | 0x80, exception code and CRC.
-            var exception = reply[1] == (request[1] | 0x80);
-            var length = exception ? 5 : replyLength;
+            var isExceptionReply = reply[1] == (request[1] | 0x80);
+            var length = isExceptionReply ? 5 : replyLength;
             Read(serialPort, reply, 2, length - 2);
 
             if (Crc(reply, length - 2) != (reply[length - 2] | reply[length - 1] << 8))
                 throw new IOException("Reply CRC error");
             if (reply[0] != request[0])
                 throw new IOException($"Reply from slave {reply[0]} instead of {request[0]}");
-            if (exception)
+            if (isExceptionReply)
                 throw new IOException($"Slave {reply[0]} returned exception code {reply[2]} to function {request[1]}");
             if (reply[1] != request[1])
                 throw new IOException($"Reply function {reply[1]} instead of {request[1]}");

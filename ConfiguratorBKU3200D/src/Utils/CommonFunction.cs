@@ -281,7 +281,7 @@ namespace ConfiguratorBKU3200D.Utils
             // Returns a truncated percentage, e.g. 1 of 3 gives 33; zero total gives 0 instead of
             // dividing by zero.
             if (all != 0)
-                return (int)((float)current / (float)all * 100);
+                return (int)((float)current / all * 100);
             else
                 return 0;
         }

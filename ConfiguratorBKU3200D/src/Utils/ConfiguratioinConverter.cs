@@ -194,32 +194,32 @@ namespace ConfiguratorBKU3200D.Utils
         public static byte[] HeaderDeviceDescription(IDevice device)
         {
             var buff = new byte[] { 255, 255, 0, DeviceDescriptionTable, 0, 0, 0 };
-            byte[] temp = null;
+            byte[] address = null;
             if (device is IBKU)
             {
-                var tIBKU = device as IBKU;
+                var bku = device as IBKU;
                 // In SingleCalc mode the BKU description is keyed to BKU 0 rather than to its own
                 // number.
-                temp = ConvertAddress((tIBKU.Mode == BKUModeType.SingleCalc ? (byte)0 : (byte)tIBKU.Number),
+                address = ConvertAddress((bku.Mode == BKUModeType.SingleCalc ? (byte)0 : (byte)bku.Number),
                     0,
                     0);
             }
             else if (device is IKL)
             {
-                var tKL = device as IKL;
-                temp = ConvertAddress((byte)tKL.BKU.Number,
-                    (byte)tKL.Number,
+                var kl = device as IKL;
+                address = ConvertAddress((byte)kl.BKU.Number,
+                    (byte)kl.Number,
                     0);
             }
             else if (device is ISensor)
             {
-                var tSensor = device as ISensor;
-                temp = ConvertAddress((byte)tSensor.KL.BKU.Number,
-                    (byte)tSensor.KL.Number,
-                    (byte)tSensor.Number);
+                var sensor = device as ISensor;
+                address = ConvertAddress((byte)sensor.KL.BKU.Number,
+                    (byte)sensor.KL.Number,
+                    (byte)sensor.Number);
             }
-            // Only an IBKU, IKL or ISensor sets temp. Any other device type leaves it null here.
-            temp.CopyTo(buff, 4);
+            // Only an IBKU, IKL or ISensor sets address. Any other device type leaves it null here.
+            address.CopyTo(buff, 4);
             return buff;
         } 
 
@@ -381,10 +381,9 @@ namespace ConfiguratorBKU3200D.Utils
             }
 
             var packetCreator = new PackageCreator();
-            foreach (var i in items)
+            foreach (var bku in items)
             {
-                var data = ConvertBKU(i);
-                packetCreator.AddData(HeaderBKU(), data);
+                packetCreator.AddData(HeaderBKU(), ConvertBKU(bku));
             }
             // Every BKU entry is added under the same header before packaging, so they are split
             // only by the size limit.
@@ -402,10 +401,9 @@ namespace ConfiguratorBKU3200D.Utils
             }
 
             var packetCreator = new PackageCreator();
-            foreach (var i in items)
+            foreach (var kl in items)
             {
-                var data = ConvertKL(i);
-                packetCreator.AddData(HeaderKL(), data);
+                packetCreator.AddData(HeaderKL(), ConvertKL(kl));
             }
             return packetCreator.CreatePackages(MaxPacketSize, 3, true); ;
         }
@@ -430,8 +428,8 @@ namespace ConfiguratorBKU3200D.Utils
                         // Four bytes per external input: type id, delay reduction time, zone
                         // number high byte first. Only sensors with a positive input type id are
                         // sent.
-                        ms.WriteByte((byte)item.ExternalInputTypeId);
-                        ms.WriteByte((byte)item.ExternalInputDelayReductionTime);
+                        ms.WriteByte(item.ExternalInputTypeId);
+                        ms.WriteByte(item.ExternalInputDelayReductionTime);
                         ms.WriteByte((byte)((item.ExternalInputZoneNumber >> 8) & 0xFF));
                         ms.WriteByte((byte)((item.ExternalInputZoneNumber) & 0xFF));
                         
@@ -461,7 +459,7 @@ namespace ConfiguratorBKU3200D.Utils
                     foreach (var item in kl.Sensors.Where(i => i.ExternalOuputTypeId > 0))
                     {
                         // Same four-byte layout as external inputs, built from the output fields.
-                        ms.WriteByte((byte)item.ExternalOuputTypeId);
+                        ms.WriteByte(item.ExternalOuputTypeId);
                         ms.WriteByte((byte)item.ExternalOuputDelay);
                         ms.WriteByte((byte)((item.ExternalOuputZoneNumber >> 8) & 0xFF));
                         ms.WriteByte((byte)((item.ExternalOuputZoneNumber) & 0xFF));
@@ -549,9 +547,9 @@ namespace ConfiguratorBKU3200D.Utils
                     var buff = ConvertArea(a);
                     ms.Write(buff, 0, buff.Length);
                 }
-                var area = new PackageCreator();
-                area.AddData(HeaderArea(), ms.ToArray());
-                return area.CreatePackages(MaxPacketSize, 2, true);
+                var packageCreator = new PackageCreator();
+                packageCreator.AddData(HeaderArea(), ms.ToArray());
+                return packageCreator.CreatePackages(MaxPacketSize, 2, true);
             }
         }
 
@@ -572,11 +570,11 @@ namespace ConfiguratorBKU3200D.Utils
                     var buff = ConvertZone(z);
                     ms.Write(buff, 0, buff.Length);
                 }
-                var zone = new PackageCreator();
-                zone.AddData(HeaderZone(), ms.ToArray());
+                var packageCreator = new PackageCreator();
+                packageCreator.AddData(HeaderZone(), ms.ToArray());
                 // The only list call here that passes false as the last argument, even for the
                 // first packet.
-                return zone.CreatePackages(MaxPacketSize, 4, false);
+                return packageCreator.CreatePackages(MaxPacketSize, 4, false);
             }
         }
 
@@ -751,8 +749,8 @@ namespace ConfiguratorBKU3200D.Utils
                 if (!slaveSensors.Any())
                     continue;
 
-                var flag = false;
-                // The flag is true for the first master that has any slave on another BKU. Among
+                var resetTable = false;
+                // resetTable is true for the first master that has any slave on another BKU. Among
                 // masters with only local slaves, it is true for the first one seen on each BKU.
                 // All other masters get false.
                 if (slaveSensors.Any(i => i.KL.BKU.Number != mSensor.KL.BKU.Number))
@@ -760,19 +758,19 @@ namespace ConfiguratorBKU3200D.Utils
                     if (!isOn)
                     {
                         isOn = true;
-                        flag = true;
+                        resetTable = true;
                     }
                 }
                 else
                 {
                     if (!bkuSet.Contains(mSensor.KL.BKU.Number))
                     {
-                        flag = true;
+                        resetTable = true;
                         bkuSet.Add(mSensor.KL.BKU.Number);
                     }
                 }
                 packageCreator.AddData(HeaderStartupTable2(mSensor), ConvertStartTable(slaveSensors));
-                var packs = packageCreator.CreatePackages(MaxPacketSize, 3, flag);
+                var packs = packageCreator.CreatePackages(MaxPacketSize, 3, resetTable);
                 packageCreator.ClearData();
                 result.AddRange(packs);
             }

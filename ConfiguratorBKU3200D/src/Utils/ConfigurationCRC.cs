@@ -395,8 +395,8 @@ namespace ConfiguratorBKU3200D.Utils
             ConfiguratioinConverter.ConvertAddress((byte)sensor.KL.BKU.Number, (byte)sensor.KL.Number, (byte)sensor.Number).CopyTo(data, j);
             j += 3;
 
-            data[j++] = (byte)sensor.ExternalInputTypeId;
-            data[j++] = (byte)sensor.ExternalInputDelayReductionTime;
+            data[j++] = sensor.ExternalInputTypeId;
+            data[j++] = sensor.ExternalInputDelayReductionTime;
 
             // Zone 258 (0x0102) gives bytes 0x01, 0x02.
             data[j++] = (byte)(((ushort)sensor.ExternalInputZoneNumber >> 8) & 0xFF);
@@ -412,7 +412,7 @@ namespace ConfiguratorBKU3200D.Utils
             ConfiguratioinConverter.ConvertAddress((byte)sensor.KL.BKU.Number, (byte)sensor.KL.Number, (byte)sensor.Number).CopyTo(data, j);
             j += 3;
 
-            data[j++] = (byte)sensor.ExternalOuputTypeId;
+            data[j++] = sensor.ExternalOuputTypeId;
             data[j++] = (byte)sensor.ExternalOuputDelay;
 
             data[j++] = (byte)(((ushort)sensor.ExternalOuputZoneNumber >> 8) & 0xFF);
@@ -478,20 +478,20 @@ namespace ConfiguratorBKU3200D.Utils
         {
             uint result = 0;
 
-            var dVeil = delugeVeils.Where(i => i.CountSlaveSensors > 0).OrderBy(i => i.Number);
+            var linkedDelugeVeils = delugeVeils.Where(i => i.CountSlaveSensors > 0).OrderBy(i => i.Number);
 
-            foreach (var d in dVeil)
+            foreach (var delugeVeil in linkedDelugeVeils)
             {
                 // Only slaves under this module's MainBKUA are hashed. Veils left with none after
                 // the filter are skipped and add nothing.
-                var data = d.SlaveSensors.Where(i => i.Address.MainBKUA == bku.Address.MainBKUA).ToArray();
+                var slaveSensors = delugeVeil.SlaveSensors.Where(i => i.Address.MainBKUA == bku.Address.MainBKUA).ToArray();
 
-                if (data.Length == 0)
+                if (slaveSensors.Length == 0)
                 {
                     continue;
                 }
 
-                result += CalculateDelugeVeil(d, data);
+                result += CalculateDelugeVeil(delugeVeil, slaveSensors);
             }
 
             return result;
@@ -503,9 +503,9 @@ namespace ConfiguratorBKU3200D.Utils
 
             int j = 0;
             data[j++] = (byte)delugeVeil.Number;
-            foreach (var z in slaveSensors)
+            foreach (var slaveSensor in slaveSensors)
             {
-                ConfiguratioinConverter.ConvertAddress((byte)z.KL.BKU.Number, (byte)z.KL.Number, (byte)z.Number).CopyTo(data, j);
+                ConfiguratioinConverter.ConvertAddress((byte)slaveSensor.KL.BKU.Number, (byte)slaveSensor.KL.Number, (byte)slaveSensor.Number).CopyTo(data, j);
                 j += 3;
             }
 

@@ -87,7 +87,7 @@ namespace ConfiguratorBKU3200D.Utils
                 // the row; a missing sheet also fails here.
                 for (int row = WORKSHEET_START_ROW + 1; row <= worksheet.Dimension.End.Row; row++)
                 {
-                    var header = worksheet.Cells[row, 1].Value;
+                    var header = worksheet.Cells[row, WORKSHEET_START_COLUMN].Value;
                     if (header != null)
                     {
                         // A cell that holds no address, such as a number, makes FromString throw
@@ -213,7 +213,7 @@ namespace ConfiguratorBKU3200D.Utils
                     column++;
                 }
 
-                int row = 2;
+                int row = WORKSHEET_START_ROW + 1;
                 foreach (var area in configuration.Areas)
                 {
                     worksheet.Cells[row, 1].Value = area.Number;

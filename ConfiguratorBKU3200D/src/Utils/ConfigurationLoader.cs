@@ -267,10 +267,10 @@ namespace ConfiguratorBKU3200D.Utils
                 data.Progress?.Report(progress);
                 // Only devices of this unit's main block with a non-empty description are sent,
                 // capped at 1000 entries; further devices are dropped silently.
-                IDevice[] array = data.Configuration.Devices.Where(
+                IDevice[] describedDevices = data.Configuration.Devices.Where(
                     i => i.Address.MainBKU == data.BKU.Address.MainBKU && 
                         i.Description != null && i.Description.Length > 0).Take(1000).ToArray();
-                WriteData(ConfiguratioinConverter.ConvertDeviceDescriptions(array), data);
+                WriteData(ConfiguratioinConverter.ConvertDeviceDescriptions(describedDevices), data);
                 Thread.Sleep(DefaultDelay);
             }
         }
@@ -512,7 +512,7 @@ namespace ConfiguratorBKU3200D.Utils
                     data.DeviceAddress, (ushort)(BKUEnv.ConfigurationVerifyAddress + 1), 3);
                 // Register 2 gives the low 16 bits and register 1 the high 16 bits; registers 1 =
                 // 0x1234 and 2 = 0x5678 give 0x12345678.
-                uint crc = BitConverter.ToUInt32(((IEnumerable<byte>)System.BitConverter.GetBytes(ushorts[2]))
+                uint crc = BitConverter.ToUInt32(System.BitConverter.GetBytes(ushorts[2])
                     .Concat(System.BitConverter.GetBytes(ushorts[1])).ToArray(), 0);
                 // An answer counts only when the unit echoes this exact request and the checksum
                 // is non-zero; otherwise the request is repeated.

@@ -325,9 +325,9 @@ namespace ConfiguratorBKU3200D.Utils
             firstStart.SetAttribute(ID, delugeVeil.Number.ToString());
             foreach (var zone in delugeVeil.MasterZones)
             {
-                XmlElement sensor = doc.CreateElement(MASTER_ZONE);
-                sensor.InnerText = zone.Number.ToString();
-                firstStart.AppendChild(sensor);
+                XmlElement masterZone = doc.CreateElement(MASTER_ZONE);
+                masterZone.InnerText = zone.Number.ToString();
+                firstStart.AppendChild(masterZone);
             }
 
             foreach (var slaveSensor in delugeVeil.SlaveSensors)
@@ -444,7 +444,7 @@ namespace ConfiguratorBKU3200D.Utils
                 mastarSensorAddress = new DeviceAddress(1, mastarSensorAddress.BKU, mastarSensorAddress.KL, mastarSensorAddress.Sensor);
             }
             var masterSensor = model.GetSensor(mastarSensorAddress);            
-            foreach (XmlNode node in stNode.ChildNodes.Cast<XmlNode>())
+            foreach (XmlNode node in stNode.ChildNodes)
             {
                 var slaveSensorAddress = DeviceAddress.FromString(node.Attributes[SENSOR_ADDRESS].Value, false);
                 if (slaveSensorAddress.MainBKU == 0)
@@ -467,11 +467,11 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="parentBKU"></param>
         protected static void DeserializeBKU(XmlNode element, IConfiguration configuration, IBKU parentBKU)
         {
-            string description = element.Attributes[DESCRIPTION]?.Value.ToString();
-            int id = int.Parse(element.Attributes[ID].Value.ToString());
+            string description = element.Attributes[DESCRIPTION]?.Value;
+            int id = int.Parse(element.Attributes[ID].Value);
             // The master written with Id 0 becomes controller 1 on load.
             if (id == 0) id = 1;            
-            int typeId = int.Parse(element.Attributes[TYPE].Value.ToString());
+            int typeId = int.Parse(element.Attributes[TYPE].Value);
 
 
             // Mode must be one of the BKUMode names; any other value makes Enum.Parse throw and
@@ -521,9 +521,9 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="configuration"></param>
         protected static void DeserializeKL(XmlNode element, IBKU bku, IConfiguration configuration)
         {
-            var number = Byte.Parse(element.Attributes[ID]?.Value.ToString());
-            var typeId = Int32.Parse(element.Attributes[TYPE]?.Value.ToString());            
-            var description = element.Attributes[DESCRIPTION]?.Value.ToString();
+            var description = element.Attributes[DESCRIPTION]?.Value;
+            var number = Byte.Parse(element.Attributes[ID]?.Value);
+            var typeId = Int32.Parse(element.Attributes[TYPE]?.Value);            
             var kl = configuration.AddKL(bku.Address.MainBKU, bku.Address.BKU, number, typeId);
 
             foreach (var node in element.ChildNodes)
@@ -542,9 +542,9 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="configuration"></param>
         protected static void DeserializeSensor(XmlNode element, IKL kl, IConfiguration configuration)
         {
-            var number = Byte.Parse(element.Attributes[ID]?.Value.ToString());
-            var typeId = Int32.Parse(element.Attributes[TYPE]?.Value.ToString());
-            var description = element.Attributes[DESCRIPTION]?.Value.ToString();
+            var number = Byte.Parse(element.Attributes[ID]?.Value);
+            var typeId = Int32.Parse(element.Attributes[TYPE]?.Value);
+            var description = element.Attributes[DESCRIPTION]?.Value;
 
             // AddSensor's defaults create the sensor in zone 1, with no curtain or linked sensors.
             // Those links are restored afterwards from the Locations, table and curtain sections.
@@ -559,8 +559,8 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="configuration"></param>
         protected static void DeserializeArea(XmlNode element, IConfiguration configuration)
         {
-            var id = Int32.Parse(element.Attributes[ID]?.Value.ToString());
-            var numberStarts = Int32.Parse(element.Attributes[MAX_NUMBER_STARTS]?.Value.ToString());
+            var id = Int32.Parse(element.Attributes[ID]?.Value);
+            var numberStarts = Int32.Parse(element.Attributes[MAX_NUMBER_STARTS]?.Value);
 
             IArea area;
             // Area 1 and zone 1 are taken from the configuration rather than added, so the code
@@ -588,9 +588,9 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="configuration"></param>
         protected static void DeserializeZone(XmlNode element, IArea area, IConfiguration configuration)
         {
-            string description = element.Attributes[DESCRIPTION]?.Value.ToString();
-            var zoneNumber = Int32.Parse(element.Attributes[ID]?.Value.ToString());
-            var fireTime = Int32.Parse(element.Attributes[FIRE_TIME]?.Value.ToString());
+            string description = element.Attributes[DESCRIPTION]?.Value;
+            var zoneNumber = Int32.Parse(element.Attributes[ID]?.Value);
+            var fireTime = Int32.Parse(element.Attributes[FIRE_TIME]?.Value);
 
 
             IZone zone;
@@ -631,9 +631,9 @@ namespace ConfiguratorBKU3200D.Utils
 
         protected static void DeserializeDelugeVeil(XmlNode node, IConfiguration configuration)
         {
-            var num = Int32.Parse(node.Attributes[ID].Value);
+            var delugeVeilNumber = Int32.Parse(node.Attributes[ID].Value);
 
-            var delugeVeil = configuration.AddDelugeVeil(num);
+            var delugeVeil = configuration.AddDelugeVeil(delugeVeilNumber);
             foreach (var item in node.ChildNodes.Cast<XmlNode>())
             {
                 
@@ -676,9 +676,9 @@ namespace ConfiguratorBKU3200D.Utils
 
             foreach (var item in node.ChildNodes.Cast<XmlNode>())
             {
-                var zone = int.Parse(item.Attributes[ID].Value);
-                configuration.GetZone(zone);
-                configuration.AttachZoneToExternalSensor(masterAddress, zone);
+                var zoneNumber = int.Parse(item.Attributes[ID].Value);
+                configuration.GetZone(zoneNumber);
+                configuration.AttachZoneToExternalSensor(masterAddress, zoneNumber);
 
                 
             }
@@ -728,33 +728,33 @@ namespace ConfiguratorBKU3200D.Utils
                 switch (item.Name)
                 {
                     case DEVICES:
-                        foreach (var item1 in item.ChildNodes)
+                        foreach (var child in item.ChildNodes)
                         {
-                            DeserializeBKU((XmlNode)item1, conf, null);
+                            DeserializeBKU((XmlNode)child, conf, null);
                         }
                         break;
                     case LOCATIONS:
-                        foreach (var item1 in item.ChildNodes)
+                        foreach (var child in item.ChildNodes)
                         {
-                            DeserializeArea((XmlNode)item1, conf);
+                            DeserializeArea((XmlNode)child, conf);
                         }
                         break;
                     case DEVICE_STARTUP_TABLE:
-                        foreach (var item1 in item.ChildNodes)
+                        foreach (var child in item.ChildNodes)
                         {
-                            DeserializeDeviceStartupTable((XmlNode)item1, conf);
+                            DeserializeDeviceStartupTable((XmlNode)child, conf);
                         }
                         break;
                     case DELUGE_VEIL:
-                        foreach (var item1 in item.ChildNodes)
+                        foreach (var child in item.ChildNodes)
                         {
-                            DeserializeDelugeVeil((XmlNode)item1, conf);
+                            DeserializeDelugeVeil((XmlNode)child, conf);
                         }
                         break;
                     case EXTERNAL_ADDRESS:
-                        foreach (var item1 in item.ChildNodes)
+                        foreach (var child in item.ChildNodes)
                         {
-                            DeserializeExternalAddresses((XmlNode)item1, conf);
+                            DeserializeExternalAddresses((XmlNode)child, conf);
                         }
                         break;
                     default:

@@ -88,8 +88,8 @@ namespace ConfiguratorBKU3200D.Utils
         /// </summary>
         protected static void DeserializeArea(XmlNode element, IConfiguration configuration)
         {
-            int number = int.Parse(element.Attributes[NUMBER]?.Value.ToString());
-            int numberStarts = int.Parse(element.Attributes[NUMBER_STARTS]?.Value.ToString());
+            int number = int.Parse(element.Attributes[NUMBER]?.Value);
+            int numberStarts = int.Parse(element.Attributes[NUMBER_STARTS]?.Value);
             string description = element.Attributes[DESCRIPTION]?.Value ?? String.Empty;
 
             if (number == 1)
@@ -131,10 +131,10 @@ namespace ConfiguratorBKU3200D.Utils
         /// </summary>
         protected static void DeserializeZone(XmlNode element, IConfiguration configuration)
         {
-            int number = int.Parse(element.Attributes[NUMBER]?.Value.ToString());
-            int area = int.Parse(element.Attributes[AREA]?.Value.ToString());
-            int reductionDelay = int.Parse(element.Attributes[REDUCTION_DELAY]?.Value.ToString());
-            int extinguishmentDelay = int.Parse(element.Attributes[EXTINGUISHMENT_DELAY]?.Value.ToString());
+            int number = int.Parse(element.Attributes[NUMBER]?.Value);
+            int area = int.Parse(element.Attributes[AREA]?.Value);
+            int reductionDelay = int.Parse(element.Attributes[REDUCTION_DELAY]?.Value);
+            int extinguishmentDelay = int.Parse(element.Attributes[EXTINGUISHMENT_DELAY]?.Value);
             string description = element.Attributes[DESCRIPTION]?.Value ?? String.Empty;
 
             // Zone 1 is expected to exist already, so it is updated rather than added.
@@ -263,9 +263,9 @@ namespace ConfiguratorBKU3200D.Utils
         /// </summary>
         protected static void DeserializeBKU(XmlNode element, IConfiguration configuration)
         {
-            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value.ToString());
+            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value);
             string description = element.Attributes[DESCRIPTION]?.Value ?? String.Empty;
-            int type = int.Parse(element.Attributes[TYPE].Value.ToString());
+            int type = int.Parse(element.Attributes[TYPE].Value);
             BKUMode mode = (BKUMode)Enum.Parse(typeof(BKUMode), element.Attributes[MODE].Value);
 
             switch (mode)
@@ -299,9 +299,9 @@ namespace ConfiguratorBKU3200D.Utils
         /// </summary>
         protected static void DeserializeKL(XmlNode element, IConfiguration configuration)
         {
-            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value.ToString());
+            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value);
             string description = element.Attributes[DESCRIPTION]?.Value ?? String.Empty;
-            int type = int.Parse(element.Attributes[TYPE].Value.ToString());
+            int type = int.Parse(element.Attributes[TYPE].Value);
 
             configuration.AddKL(address.MainBKU, address.BKU, address.KL, type, description);
         }
@@ -326,10 +326,10 @@ namespace ConfiguratorBKU3200D.Utils
             byte externalOuputTypeId = 0;
             byte externalInputTypeId = 0;
 
-            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value.ToString());
+            DeviceAddress address = DeviceAddress.FromString(element.Attributes[ADDRESS].Value);
             string description = element.Attributes[DESCRIPTION]?.Value ?? String.Empty;
-            int type = int.Parse(element.Attributes[TYPE].Value.ToString());
-            int zone = int.Parse(element.Attributes[ZONE].Value.ToString());
+            int type = int.Parse(element.Attributes[TYPE].Value);
+            int zone = int.Parse(element.Attributes[ZONE].Value);
             string externalOuputTypeString = element.Attributes[EXTERNAL_OUPUT_TYPE]?.Value ?? String.Empty;
             string externalOuputTypeIdStr = element.Attributes[EXTERNAL_OUPUT_TYPE_ID]?.Value ?? String.Empty;
             string externalOuputZoneNumberString= element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER]?.Value ?? String.Empty;
@@ -338,32 +338,32 @@ namespace ConfiguratorBKU3200D.Utils
             // just below, so either one loads without the other.
             if (externalOuputZoneNumberString != String.Empty && externalOuputDelayString != String.Empty)
             {
-                externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value.ToString());
-                externalOuputDelay = int.Parse(element.Attributes[EXTERNAL_OUPUT_DELAY].Value.ToString());
+                externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value);
+                externalOuputDelay = int.Parse(element.Attributes[EXTERNAL_OUPUT_DELAY].Value);
             }
             if (externalOuputTypeIdStr != String.Empty)
-                externalOuputTypeId = byte.Parse(element.Attributes[EXTERNAL_OUPUT_TYPE_ID].Value.ToString());
+                externalOuputTypeId = byte.Parse(element.Attributes[EXTERNAL_OUPUT_TYPE_ID].Value);
             if (externalOuputDelayString != String.Empty)
-                externalOuputDelay = int.Parse(element.Attributes[EXTERNAL_OUPUT_DELAY].Value.ToString());
+                externalOuputDelay = int.Parse(element.Attributes[EXTERNAL_OUPUT_DELAY].Value);
             if (externalOuputZoneNumberString != String.Empty)
-                externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value.ToString());
+                externalOuputZoneNumber = int.Parse(element.Attributes[EXTERNAL_OUPUT_ZONE_NUMBER].Value);
             string externalInputTypeString = element.Attributes[EXTERNAL_INPUT_TYPE]?.Value ?? String.Empty;
             string externalInputTypeIdStr = element.Attributes[EXTERNAL_INPUT_TYPE_ID]?.Value ?? String.Empty;
             string externalInputZoneNumberString = element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER]?.Value ?? String.Empty;
             string externalInputDelayReductionTimeString = element.Attributes[EXTERNAL_INPUT_DELAY_RUDUCTION_TIME]?.Value ?? String.Empty;
             if (externalInputTypeIdStr != String.Empty)
-                externalInputTypeId = byte.Parse(element.Attributes[EXTERNAL_INPUT_TYPE_ID].Value.ToString());
+                externalInputTypeId = byte.Parse(element.Attributes[EXTERNAL_INPUT_TYPE_ID].Value);
             // Zone number and reduction time are read as a pair here. Each is also read on its own
             // just below, so either one loads without the other.
             if (externalInputZoneNumberString != String.Empty && externalInputDelayReductionTimeString != String.Empty)
             {
-                externalInputZoneNumber = int.Parse(element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER].Value.ToString());
-                externalInputDelayReductionTime = byte.Parse(element.Attributes[EXTERNAL_INPUT_DELAY_RUDUCTION_TIME].Value.ToString());
+                externalInputZoneNumber = int.Parse(element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER].Value);
+                externalInputDelayReductionTime = byte.Parse(element.Attributes[EXTERNAL_INPUT_DELAY_RUDUCTION_TIME].Value);
             }
             if (externalInputDelayReductionTimeString != String.Empty)
-                externalInputDelayReductionTime = byte.Parse(element.Attributes[EXTERNAL_INPUT_DELAY_RUDUCTION_TIME].Value.ToString());
+                externalInputDelayReductionTime = byte.Parse(element.Attributes[EXTERNAL_INPUT_DELAY_RUDUCTION_TIME].Value);
             if (externalInputZoneNumberString != String.Empty)
-                externalInputZoneNumber = int.Parse(element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER].Value.ToString());
+                externalInputZoneNumber = int.Parse(element.Attributes[EXTERNAL_INPUT_ZONE_NUMBER].Value);
 
             configuration.AddSensor(address.MainBKU, address.BKU, address.KL, address.Sensor, type, externalOuputTypeString, externalOuputTypeId, externalOuputZoneNumber, externalOuputDelay, zone, description, externalInputTypeString, externalInputTypeId, externalInputZoneNumber, externalInputDelayReductionTime);
         }
@@ -427,8 +427,8 @@ namespace ConfiguratorBKU3200D.Utils
         {
             foreach (XmlNode bindingElement in element.ChildNodes)
             {
-                DeviceAddress sourceAddress = DeviceAddress.FromString(bindingElement.Attributes[SOURCE_ADDRESS].Value.ToString());
-                foreach (DeviceAddress address in bindingElement.Attributes[DESTINATION_ADDRESSES].Value.ToString().Split(',').Select(i => i.Trim()).Select(i => DeviceAddress.FromString(i)).ToArray())
+                DeviceAddress sourceAddress = DeviceAddress.FromString(bindingElement.Attributes[SOURCE_ADDRESS].Value);
+                foreach (DeviceAddress address in bindingElement.Attributes[DESTINATION_ADDRESSES].Value.Split(',').Select(i => i.Trim()).Select(i => DeviceAddress.FromString(i)).ToArray())
                 {
                     configuration.AttachSensorToSensor(sourceAddress, address);
                 }
@@ -461,8 +461,8 @@ namespace ConfiguratorBKU3200D.Utils
         {
             foreach (XmlNode bindingElement in element.ChildNodes)
             {
-                DeviceAddress address = DeviceAddress.FromString(bindingElement.Attributes[ADDRESS].Value.ToString());
-                foreach (int zoneNumber in bindingElement.Attributes[ZONES].Value.ToString().Split(',').Select(i => i.Trim()).Select(i => int.Parse(i)).ToArray())
+                DeviceAddress address = DeviceAddress.FromString(bindingElement.Attributes[ADDRESS].Value);
+                foreach (int zoneNumber in bindingElement.Attributes[ZONES].Value.Split(',').Select(i => i.Trim()).Select(i => int.Parse(i)).ToArray())
                 {
                     configuration.AttachZoneToExternalSensor(address, zoneNumber);
                 }
@@ -496,8 +496,8 @@ namespace ConfiguratorBKU3200D.Utils
         {
             foreach (XmlNode bindingElement in element.ChildNodes)
             {
-                int zoneNumber = int.Parse(bindingElement.Attributes[ZONE].Value.ToString());
-                foreach (int delugeVeilNumber in bindingElement.Attributes[DELUGE_VEILS].Value.ToString().Split(',').Select(i => i.Trim()).Select(i => int.Parse(i)).ToArray())
+                int zoneNumber = int.Parse(bindingElement.Attributes[ZONE].Value);
+                foreach (int delugeVeilNumber in bindingElement.Attributes[DELUGE_VEILS].Value.Split(',').Select(i => i.Trim()).Select(i => int.Parse(i)).ToArray())
                 {
                     configuration.AttachDelugeVeilToZone(zoneNumber, delugeVeilNumber);
                 }
@@ -531,8 +531,8 @@ namespace ConfiguratorBKU3200D.Utils
         {
             foreach (XmlNode bindingElement in element.ChildNodes)
             {
-                int delugeVeilNumber = int.Parse(bindingElement.Attributes[DELUGE_VEIL].Value.ToString());
-                foreach (DeviceAddress address in bindingElement.Attributes[SENSOR_ADDRESSES].Value.ToString().Split(',').Select(i => i.Trim()).Select(i => DeviceAddress.FromString(i)).ToArray())
+                int delugeVeilNumber = int.Parse(bindingElement.Attributes[DELUGE_VEIL].Value);
+                foreach (DeviceAddress address in bindingElement.Attributes[SENSOR_ADDRESSES].Value.Split(',').Select(i => i.Trim()).Select(i => DeviceAddress.FromString(i)).ToArray())
                 {
                     configuration.AttachSensorToDelugeVeil(delugeVeilNumber, address);
                 }

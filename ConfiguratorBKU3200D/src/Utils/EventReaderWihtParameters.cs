@@ -105,11 +105,9 @@ namespace ConfiguratorBKU3200D.Utils
                         // reads the reply as raw string data; a reply starting with "NoReplySlave"
                         // sets ErrorMes to 1 and the throw restarts the pass.
                         var byteBuf = result.SelectMany(x => BitConverter.GetBytes(x)).ToArray();
-                        var data = new byte[byteBuf.Length];
-                        Array.Copy(byteBuf, data, data.Length);
-                        var q = Encoding.Default.GetString(data).Split('\0')[0];
+                        var replyText = Encoding.Default.GetString(byteBuf).Split('\0')[0];
 
-                        if (q == "NoReplySlave")
+                        if (replyText == "NoReplySlave")
                         {
                             option.ErrorMes = 1;
                             throw new Exception();
@@ -119,15 +117,15 @@ namespace ConfiguratorBKU3200D.Utils
                         numEvents = result[0];
                     }
 
-                    int flag = 0;
+                    int retryEvent = 0;
                     for (ushort i = 0; i < numEvents; i++)
                     {
-                        // Bit 1 on the previous event sets flag, which steps i back by one so the
+                        // Bit 1 on the previous event sets retryEvent, which steps i back by one so the
                         // loop retries that same event; event 0 is retried without decrement
                         // because the loop already reincrements to 1.
-                        if (flag > 0)
+                        if (retryEvent > 0)
                         {
-                            flag = 0;
+                            retryEvent = 0;
                             if (i > 0)
                                 i--;
                         }
@@ -182,7 +180,7 @@ namespace ConfiguratorBKU3200D.Utils
                         // which restarts the whole pass from the event count.
                         if ((result[7] & 2) == 2)
                         {
-                            flag = 1;
+                            retryEvent = 1;
                         }
                         else if ((result[7] & 1) == 1)
                         {
@@ -191,7 +189,7 @@ namespace ConfiguratorBKU3200D.Utils
                             {
                                 System.Threading.Thread.Sleep(option.Delay);
                                 // A failed data read skips this event without retrying it, since
-                                // no flag is set.
+                                // retryEvent is not set.
                                 continue;
                             }
                             // Each register is byte-swapped here, unlike the count reply above, so

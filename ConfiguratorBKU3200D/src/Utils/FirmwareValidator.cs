@@ -20,37 +20,37 @@ namespace ConfiguratorBKU3200D.Utils
         /// <param name="deviceTypes">Информация про типы устройст</param>
         public static FirmwareData Validate(byte[] data, IEnumerable<IDeviceTypeInfo> deviceTypes)
         {
-            foreach (var q in deviceTypes.Where(i => i.FirmwareInfo != null))
+            foreach (var deviceType in deviceTypes.Where(i => i.FirmwareInfo != null))
             {
                 // The header is 16 bytes at StartAddress; images too short to hold it are skipped
                 // for this type rather than failing.
-                if (data.Length >= q.FirmwareInfo.StartAddress + 16)
+                if (data.Length >= deviceType.FirmwareInfo.StartAddress + 16)
                 {
                     // Определение типа прошивки
-                    if (data[q.FirmwareInfo.StartAddress] == q.FirmwareInfo.Id)
+                    if (data[deviceType.FirmwareInfo.StartAddress] == deviceType.FirmwareInfo.Id)
                     {
                         // Выполнение проверки CRC
-                        uint c1 = CRC.Calculate(data.Take(q.FirmwareInfo.StartAddress).ToArray()) +
-                            CRC.Calculate(data.Skip(q.FirmwareInfo.StartAddress + 16).Take(data.Length - (q.FirmwareInfo.StartAddress + 16)).ToArray());
+                        uint computedCrc = CRC.Calculate(data.Take(deviceType.FirmwareInfo.StartAddress).ToArray()) +
+                            CRC.Calculate(data.Skip(deviceType.FirmwareInfo.StartAddress + 16).Take(data.Length - (deviceType.FirmwareInfo.StartAddress + 16)).ToArray());
 
-                        UInt32 c2 = 0;
+                        UInt32 storedCrc = 0;
                         // Stored checksum is little-endian at header offsets 8..11, e.g. bytes 78
                         // 56 34 12 give 0x12345678.
-                        c2 |= data[q.FirmwareInfo.StartAddress + 8];
-                        c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 9])) << 8;
-                        c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 10])) << 16;
-                        c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 11])) << 24;
+                        storedCrc |= data[deviceType.FirmwareInfo.StartAddress + 8];
+                        storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 9])) << 8;
+                        storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 10])) << 16;
+                        storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 11])) << 24;
 
                         // Version is the three header bytes after the signature byte, decoded with
                         // the system default code page.
-                        string version = Encoding.Default.GetString(data.Skip(q.FirmwareInfo.StartAddress + 1).Take(3).ToArray());
+                        string version = Encoding.Default.GetString(data.Skip(deviceType.FirmwareInfo.StartAddress + 1).Take(3).ToArray());
 
-                        if (c1 == c2)
+                        if (computedCrc == storedCrc)
                         {
                             return new FirmwareData
                             {
                                 Data = data,
-                                Info = q.FirmwareInfo,
+                                Info = deviceType.FirmwareInfo,
                                 Version = version
                             };
                         }
@@ -68,28 +68,28 @@ namespace ConfiguratorBKU3200D.Utils
         /// </summary>
         public static FirmwareData ValidateXML(byte[] data, IEnumerable<IDeviceTypeInfo> deviceTypes)
         {
-            foreach (var q in deviceTypes.Where(i => i.FirmwareInfo != null))
+            foreach (var deviceType in deviceTypes.Where(i => i.FirmwareInfo != null))
             {
-                if (data.Length >= q.FirmwareInfo.StartAddress + 16)
+                if (data.Length >= deviceType.FirmwareInfo.StartAddress + 16)
                 {
                     // Выполнение проверки CRC
-                    uint c1 = CRC.Calculate(data.Take(q.FirmwareInfo.StartAddress).ToArray()) +
-                        CRC.Calculate(data.Skip(q.FirmwareInfo.StartAddress + 16).Take(data.Length - (q.FirmwareInfo.StartAddress + 16)).ToArray());
+                    uint computedCrc = CRC.Calculate(data.Take(deviceType.FirmwareInfo.StartAddress).ToArray()) +
+                        CRC.Calculate(data.Skip(deviceType.FirmwareInfo.StartAddress + 16).Take(data.Length - (deviceType.FirmwareInfo.StartAddress + 16)).ToArray());
 
-                    UInt32 c2 = 0;
-                    c2 |= data[q.FirmwareInfo.StartAddress + 8];
-                    c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 9])) << 8;
-                    c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 10])) << 16;
-                    c2 |= ((UInt32)(data[q.FirmwareInfo.StartAddress + 11])) << 24;
+                    UInt32 storedCrc = 0;
+                    storedCrc |= data[deviceType.FirmwareInfo.StartAddress + 8];
+                    storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 9])) << 8;
+                    storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 10])) << 16;
+                    storedCrc |= ((UInt32)(data[deviceType.FirmwareInfo.StartAddress + 11])) << 24;
 
-                    string version = Encoding.Default.GetString(data.Skip(q.FirmwareInfo.StartAddress + 1).Take(3).ToArray());
+                    string version = Encoding.Default.GetString(data.Skip(deviceType.FirmwareInfo.StartAddress + 1).Take(3).ToArray());
 
-                    if (c1 == c2)
+                    if (computedCrc == storedCrc)
                     {
                         return new FirmwareData
                         {
                             Data = data,
-                            Info = q.FirmwareInfo,
+                            Info = deviceType.FirmwareInfo,
                             Version = version
                         };
                     }

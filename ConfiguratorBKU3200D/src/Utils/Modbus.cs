@@ -204,7 +204,7 @@ namespace ConfiguratorBKU3200D.Utils
                         Register = startAddress,
                         ResponseStatus = "OK",
                         ByteReceived = responce.Length * 2,
-                        ReceivedData = responce ?? null
+                        ReceivedData = responce
                     }, null, null);
 
                     return responce;

@@ -44,16 +44,16 @@ namespace ConfiguratorBKU3200D.Utils
                 {
                     // Seven registers are read but only the first six bytes are decoded, low byte
                     // first per register.
-                    var reservedRead = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, 0x01A7, 7); // читаем 6 байт ревизии прошивки + 2
-                    var byteBuf = reservedRead.SelectMany(x => BitConverter.GetBytes(x)).ToArray();
+                    var versionRegisters = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, 0x01A7, 7); // читаем 6 байт ревизии прошивки + 2
+                    var byteBuf = versionRegisters.SelectMany(x => BitConverter.GetBytes(x)).ToArray();
                     var data = new byte[6];
                     Array.Copy(byteBuf, data, data.Length);
 
-                    var q = Encoding.Default.GetString(data);
-                    var w = ValideteVersion(q);
-                    if (w != null)
+                    var versionText = Encoding.Default.GetString(data);
+                    var version = ValideteVersion(versionText);
+                    if (version != null)
                     {
-                        option.Version = w;
+                        option.Version = version;
                         break;
                     }
                     System.Threading.Thread.Sleep(1000);

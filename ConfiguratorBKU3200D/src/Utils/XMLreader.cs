@@ -77,11 +77,11 @@ namespace ConfiguratorBKU3200D.Utils
             var message = new byte[dataSize];
 
             // E.g. 500 bytes gives ceil(500/240) = 3 packets of 240, 240 and 20 bytes.
-            int counter = (int)Math.Ceiling((double)dataSize / MAX_PACKET_SIZE);// сколько пакетов нужно запросить
+            int packetCount = (int)Math.Ceiling((double)dataSize / MAX_PACKET_SIZE);// сколько пакетов нужно запросить
 
-            var enumerator = Enumerable.Range(0, counter).ToArray();
+            var packetIndexes = Enumerable.Range(0, packetCount).ToArray();
 
-            foreach (var i in enumerator)
+            foreach (var i in packetIndexes)
             {
                 var index = (ushort)i;
 
@@ -100,7 +100,7 @@ namespace ConfiguratorBKU3200D.Utils
                     {
                         // 120 registers hold exactly 240 bytes, copied low byte first into the
                         // packet's slot.
-                        data = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, (ushort)0x0126, 120);
+                        data = option.Modbus.SafeReadHoldingRegister(option.DeviceAddress, 0x0126, 120);
                         data.Take(120)
                             .SelectMany(x => BitConverter.GetBytes(x))
                             .ToArray()
@@ -127,7 +127,7 @@ namespace ConfiguratorBKU3200D.Utils
                         buf.Take(requestSize).ToArray().CopyTo(message, MAX_PACKET_SIZE * index);
                     }
 
-                    option.Progress?.Report(new ProgressResport((double)enumerator.Length, index));
+                    option.Progress?.Report(new ProgressResport(packetIndexes.Length, index));
                 }
                 else
                     throw new IOException($"Пакет {index} файла конфигурации не готов");

@@ -154,14 +154,14 @@ namespace ConfiguratorBKU3200D.Utils.Configurator
             foreach (XmlNode fnode in node.ChildNodes)
             {
                 var id = Int32.Parse(fnode.Attributes[ID].Value);
-                var sa = Int32.Parse(fnode.Attributes[START_ADDRESS].Value);
+                var startAddress = Int32.Parse(fnode.Attributes[START_ADDRESS].Value);
                 // Each item is trimmed before parsing so that spaces after commas are accepted. An
                 // empty item, such as the one a trailing comma leaves, makes Int32.Parse throw.
-                var type_ids = fnode.Attributes[TYPE_IDS].Value.Split(',').Select(s => Int32.Parse(s.Trim()));
+                var typeIds = fnode.Attributes[TYPE_IDS].Value.Split(',').Select(s => Int32.Parse(s.Trim()));
 
-                foreach (var typeId in type_ids)
+                foreach (var typeId in typeIds)
                 {
-                    settings.AddFirmwareInfo(typeId, new FirmwareInfo(id, sa));
+                    settings.AddFirmwareInfo(typeId, new FirmwareInfo(id, startAddress));
                 }
             }
         }
