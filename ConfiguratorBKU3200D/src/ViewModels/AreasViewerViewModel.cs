@@ -97,10 +97,10 @@ namespace ConfiguratorBKU3200D.ViewModels
                     int end = this.configuration.Setting.RangeAreas.To;
                     // Creates a hidden row for every number from start to end, so zone events can
                     // index items directly.
-                    foreach (var item in Enumerable.Range(start, end - start + 1))
+                    foreach (var number in Enumerable.Range(start, end - start + 1))
                     {
                         BuilderAreaItemViewModel builderItem = new BuilderAreaItemViewModel() { IsVisible = false };
-                        items[item] = builderItem;
+                        items[number] = builderItem;
                         this.Items.Add(builderItem);
                     }
                     // Existing zones are shown before subscribing, so the events only carry later

@@ -96,9 +96,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                     // Free controller slots are the type's range minus the numbers already used.
                     // For example, with From 1 and Count 8 and used numbers {2, 5}, the free slots
                     // are 1, 3, 4, 6, 7 and 8.
-                    foreach (var kl in Enumerable.Range(setting.RangeKLs.From, setting.RangeKLs.Count).Except(sourceBKU.KLs.Select(kl => kl.Number)))
+                    foreach (var klNumber in Enumerable.Range(setting.RangeKLs.From, setting.RangeKLs.Count).Except(sourceBKU.KLs.Select(kl => kl.Number)))
                     {
-                        FreeKLs.Add(new SelectionItem<int>() { Value = kl });
+                        FreeKLs.Add(new SelectionItem<int>() { Value = klNumber });
                     }
 
                     foreach (var bku in sourceBKU.BKUs)
@@ -107,9 +107,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                     }
 
                     // Free subordinate-unit slots are computed the same way from RangeBKUs.
-                    foreach (var bku in Enumerable.Range(setting.RangeBKUs.From, setting.RangeBKUs.Count).Except(sourceBKU.BKUs.Select(b => b.Number)))
+                    foreach (var bkuNumber in Enumerable.Range(setting.RangeBKUs.From, setting.RangeBKUs.Count).Except(sourceBKU.BKUs.Select(b => b.Number)))
                     {
-                        FreeBKUs.Add(new SelectionItem<int>() { Value = bku });
+                        FreeBKUs.Add(new SelectionItem<int>() { Value = bkuNumber });
                     }
                 }
 

@@ -292,12 +292,12 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             // The sorter is expected to place visible slots ahead of hidden ones. The loop stops
             // at the first hidden slot, so only the visible prefix is positioned.
-            var array = Items.OrderBy(i => i, sorter).ToArray();
-            for (int i = 0; i < array.Length && array[i].IsVisible; i++)
+            var sortedItems = Items.OrderBy(i => i, sorter).ToArray();
+            for (int i = 0; i < sortedItems.Length && sortedItems[i].IsVisible; i++)
             {
                 // Move keeps the same instances, so bindings and the IsSelected state survive the
                 // reorder.
-                Items.Move(Items.IndexOf(array[i]), i);
+                Items.Move(Items.IndexOf(sortedItems[i]), i);
             }
         }
 

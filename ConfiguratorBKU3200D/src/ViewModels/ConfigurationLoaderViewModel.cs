@@ -576,10 +576,10 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             // GetBKU is expected to resolve every reported address; the result is used without a
             // null check.
-            var toolTip = Configuration.GetBKU(progress.Address);
+            var bku = Configuration.GetBKU(progress.Address);
             var function = progress.Function == ConfigurationLoaderFunctions.LOAD ? "Запись" : "Проверка";
-            var time = $"{toolTip.Type.Name} {toolTip.Number} {Enum.GetName(typeof(BKUMode), toolTip.Mode).ToLower()}";
-            AddLog($"{time} {function} таблицы {progress.Table}");
+            var deviceName = $"{bku.Type.Name} {bku.Number} {Enum.GetName(typeof(BKUMode), bku.Mode).ToLower()}";
+            AddLog($"{deviceName} {function} таблицы {progress.Table}");
         }
     }
 }

@@ -235,9 +235,9 @@ namespace ConfiguratorBKU3200D.ViewModels
 				// already attached remain attached and are shown through their events.
 				await Task.Run(() =>
 				{
-					foreach (var correlation in addedItems)
+					foreach (var zoneItem in addedItems)
 					{
-						Configuration.AttachDelugeVeilToZone(correlation.Value.Number, SourceDelugeVeil.Number);
+						Configuration.AttachDelugeVeilToZone(zoneItem.Value.Number, SourceDelugeVeil.Number);
 					}
 				});
 			}
@@ -274,9 +274,9 @@ namespace ConfiguratorBKU3200D.ViewModels
 
 				await Task.Run(() =>
 				{
-					foreach (var correlation in removeItems)
+					foreach (var zoneItem in removeItems)
 					{
-						Configuration.DetachDelugeVeilToZone(correlation.Value.Number, SourceDelugeVeil.Number);
+						Configuration.DetachDelugeVeilToZone(zoneItem.Value.Number, SourceDelugeVeil.Number);
 					}
 				});
 			}

@@ -300,9 +300,9 @@ namespace ConfiguratorBKU3200D.ViewModels
         /// </summary>
         private void DelugeVeilAdded(IDelugeVeil delugeVeil)
         {
-            var i = items[delugeVeil.Number];
-            i.Number = delugeVeil.Number;
-            i.IsVisible = true;
+            var item = items[delugeVeil.Number];
+            item.Number = delugeVeil.Number;
+            item.IsVisible = true;
 
             SortData();
         }
@@ -327,10 +327,10 @@ namespace ConfiguratorBKU3200D.ViewModels
             {
                 foreach (var i in selectedItems)
                 {
-                    var t = items[i.Number];
-                    if (!t.IsSelectedAsSlave)
+                    var slot = items[i.Number];
+                    if (!slot.IsSelectedAsSlave)
                     {
-                        Configuration.AttachDelugeVeilToZone(SourceZone.Number, t.Number);
+                        Configuration.AttachDelugeVeilToZone(SourceZone.Number, slot.Number);
                     }
                 }
             }
@@ -360,10 +360,10 @@ namespace ConfiguratorBKU3200D.ViewModels
             {
                 foreach (var i in selectedItems)
                 {
-                    var t = items[i.Number];
-                    if (t.IsSelectedAsSlave)
+                    var slot = items[i.Number];
+                    if (slot.IsSelectedAsSlave)
                     {
-                        Configuration.DetachDelugeVeilToZone(SourceZone.Number, t.Number);
+                        Configuration.DetachDelugeVeilToZone(SourceZone.Number, slot.Number);
                     }
                 }
             }
@@ -427,13 +427,13 @@ namespace ConfiguratorBKU3200D.ViewModels
             {
                 // One description is requested once and written to every selected device. Item1
                 // tells whether the input was confirmed; nothing changes otherwise.
-                var text = Utils.CommonFunction.RequestInputText("Ввод описания", "Введите описание:", Configuration.Setting.DescriptionLenght, string.Empty);
+                var input = Utils.CommonFunction.RequestInputText("Ввод описания", "Введите описание:", Configuration.Setting.DescriptionLenght, string.Empty);
 
-                if (text.Item1)
+                if (input.Item1)
                 {
                     foreach (var i in selectedItems)
                     {
-                        Configuration.SetDelugeVeilDescription(i.Number, text.Item2);                        
+                        Configuration.SetDelugeVeilDescription(i.Number, input.Item2);                        
                     }
                 }                   
             }

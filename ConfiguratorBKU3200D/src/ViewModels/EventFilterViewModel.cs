@@ -69,30 +69,30 @@ namespace ConfiguratorBKU3200D.ViewModels
             // row.
             if (idEvents.Add(e.Id))
             {
-                var id = new SelectionItem<int>() { Value = e.Id };
-                id.PropertyChanged += IdEventSelectionItem_PropertyChanged;
-                IdEvents.Add(id);
+                var idEventItem = new SelectionItem<int>() { Value = e.Id };
+                idEventItem.PropertyChanged += IdEventSelectionItem_PropertyChanged;
+                IdEvents.Add(idEventItem);
             }
 
             if (zoneNumbers.Add(e.Zone))
             {
-                var id = new SelectionItem<int>() { Value = e.Zone };
-                id.PropertyChanged += ZoneNumberSelectionItem_PropertyChanged;
-                ZoneNumbers.Add(id);
+                var zoneItem = new SelectionItem<int>() { Value = e.Zone };
+                zoneItem.PropertyChanged += ZoneNumberSelectionItem_PropertyChanged;
+                ZoneNumbers.Add(zoneItem);
             }
 
             if (userNumbers.Add(e.User))
             {
-                var id = new SelectionItem<int>() { Value = e.User };
-                id.PropertyChanged += UserNumberSelectionItem_PropertyChanged;
-                UserNumbers.Add(id);
+                var userItem = new SelectionItem<int>() { Value = e.User };
+                userItem.PropertyChanged += UserNumberSelectionItem_PropertyChanged;
+                UserNumbers.Add(userItem);
             }
 
             if (deviceAddresses.Add(e.Address))
             {
-                var id = new SelectionItem<DeviceAddress>() { Value = e.Address };
-                id.PropertyChanged += DeviceAddressSelectionItem_PropertyChanged;
-                Addresses.Add(id);
+                var addressItem = new SelectionItem<DeviceAddress>() { Value = e.Address };
+                addressItem.PropertyChanged += DeviceAddressSelectionItem_PropertyChanged;
+                Addresses.Add(addressItem);
             }
         }
 

@@ -166,7 +166,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     // The size check, the read and the validation run off the UI thread. An
                     // exception thrown inside the task is rethrown by the await below and ends up
                     // in the catch, which clears FirmwareInfo.
-                    Task<FirmwareData> validateTask = Task.Run(() =>
+                    FirmwareData firmware = await Task.Run(() =>
                     {
                         FileInfo file = new FileInfo(firmwareFileName);
                         if (file.Length > firmwareSizeLimit)
@@ -176,10 +176,6 @@ namespace ConfiguratorBKU3200D.ViewModels
                         byte[] firmwareData = File.ReadAllBytes(firmwareFileName);
                         return FirmwareValidator.Validate(firmwareData, this.settings.DeviceTypes);
                     });
-                    await validateTask;
-                    // The await above has already completed the task, so Result does not block
-                    // here.
-                    FirmwareData firmware = validateTask.Result;
                     firmware.FileName = firmwareFileName;
                     FirmwareInfo = firmware;
 

@@ -204,11 +204,11 @@ namespace ConfiguratorBKU3200D.ViewModels
                 // as it would be after adding.
                 var indicatorsInKL = this.SourceKL.Sensors.Select(i => i.Number).Union(addedItems.Select(i => i.Value));
 
-                var range0 = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
-                var range1 = indicatorsInKL.Max();
+                var firstNumber = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
+                var lastNumber = indicatorsInKL.Max();
                 // Checks From through the highest number; with From=1 and Max=4 this checks 1..4
                 // and reports a gap if, say, 3 is absent.
-                var isExistGap = Enumerable.Range(range0, range1 - range0 + 1).Except(indicatorsInKL).Any();
+                var isExistGap = Enumerable.Range(firstNumber, lastNumber - firstNumber + 1).Except(indicatorsInKL).Any();
                 if (isExistGap)
                 {
                     MessageBoxWindow.Show("Ошибка добавление АУ", "Набор АУ не должен содержать промежутки в адресах после операции добавления.");
@@ -229,26 +229,26 @@ namespace ConfiguratorBKU3200D.ViewModels
                 // Only the first BKU settings entry supplies the limits checked below.
                 var addSensorSetting = Conf.Setting.BKUSettings.FirstOrDefault();
 
-                var requestDeviceTypeResult = this.SourceKL.Type;
-                var selectedSensorTypes = Conf.Setting.DeviceTypes.Where(i => requestDeviceTypeResult.Relations.Contains(i.Id));
+                var klType = this.SourceKL.Type;
+                var selectedSensorTypes = Conf.Setting.DeviceTypes.Where(i => klType.Relations.Contains(i.Id));
 
-                var requestDeviceTypeResult2 = CommonFunction.RequestChooseItem(title: "Выбор типа устройства",
+                var requestDeviceTypeResult = CommonFunction.RequestChooseItem(title: "Выбор типа устройства",
                                                     question: "Выберете тип для добавляемых адресов",
                                                     items: selectedSensorTypes,
                                                     defaultValue: selectedSensorTypes.FirstOrDefault());
 
                 // Item1 is false when the user cancels the dialog; the add is then abandoned with
                 // nothing changed.
-                if (!requestDeviceTypeResult2.Item1)
+                if (!requestDeviceTypeResult.Item1)
                 {
                     return;
                 }
                 //логика добавления МКП
-                if (requestDeviceTypeResult2.Item2.Name == "МКП-СА и Р")
+                if (requestDeviceTypeResult.Item2.Name == "МКП-СА и Р")
                 {
                     // Counts devices of the chosen type under the same main BKU; that count plus
                     // the number being added may not exceed MaxNumberExternalOuput.
-                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalOuput)
+                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalOuput)
                     {                        
                         var outputTypeInfoCollection = this.Conf.Setting.ExternalOuputType;
 
@@ -275,11 +275,11 @@ namespace ConfiguratorBKU3200D.ViewModels
                     }
                 }
                 //логика добавления МС
-                if (requestDeviceTypeResult2.Item2.Name == "МС-СА")
+                if (requestDeviceTypeResult.Item2.Name == "МС-СА")
                 {
                     // Same limit check as for outputs, using MaxNumberExternalInput for input
                     // modules.
-                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult2.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalInput)                    {
+                    if (Conf.Sensors.Where(p => p.Address.MainBKUA == this.SourceKL.Address.MainBKUA && p.Type.Id == requestDeviceTypeResult.Item2.Id).ToArray().Length + addedItems.Length <= addSensorSetting.MaxNumberExternalInput)                    {
                        
                         var requestExternalImputTypeResult = CommonFunction.RequestChooseItem<IExternalInputTypeInfo>
                            ("Выбор типа логического входа",
@@ -345,7 +345,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                                       // Added one by one; each AddSensor is expected to raise
                                       // SensorAdded, which moves the number from FreeSensors to
                                       // Sensors.
-                                      var addedSensor = this.Conf.AddSensor(this.SourceKL.Address.MainBKU, this.SourceKL.Address.BKU, this.SourceKL.Number, (byte)item.Value,requestDeviceTypeResult2.Item2.Id,requestExternalOuputTypeResultToString, 
+                                      var addedSensor = this.Conf.AddSensor(this.SourceKL.Address.MainBKU, this.SourceKL.Address.BKU, this.SourceKL.Number, (byte)item.Value,requestDeviceTypeResult.Item2.Id,requestExternalOuputTypeResultToString, 
                                           requestExternalOuputTypeIDResult,
                                           requestExternalOuputZoneNumberResult,
                                           requestExternalOuputDelayResult,1,discription, requestExternalInputTypeResultToString,requestExternalInputTypeIDResult,requestExternalInputZoneNumberResult,requestExternalInputDelayReductionTimeResult);
@@ -390,9 +390,9 @@ namespace ConfiguratorBKU3200D.ViewModels
                 // indicator give an empty span, so the check passes.
                 var indicatorsInKL = this.SourceKL.Sensors.Select(i => i.Number).Except(removeItems.Select(i => i.Value.Number));
 
-                var range0 = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
-                var range1 = indicatorsInKL.DefaultIfEmpty(range0 - 1).Max();
-                var isExistGap = Enumerable.Range(range0, range1 - range0 + 1).Except(indicatorsInKL).Any();
+                var firstNumber = (this.sourceKL.Type.Setting as KLTypeSetting).RangeSensors.From;
+                var lastNumber = indicatorsInKL.DefaultIfEmpty(firstNumber - 1).Max();
+                var isExistGap = Enumerable.Range(firstNumber, lastNumber - firstNumber + 1).Except(indicatorsInKL).Any();
                 if (isExistGap)
                 {
                     MessageBoxWindow.Show("Ошибка удаления АУ", "Набор АУ не должен содержать промежутки в адресах после операции удаления.");

@@ -195,13 +195,13 @@ namespace ConfiguratorBKU3200D.ViewModels
 
         protected void SortData()
         {
-            IBuilderDeviceItem[] tmp = Items.OrderBy(i => i, sorter).ToArray();
-            for (int i = 0; i < tmp.Length; i++)
+            IBuilderDeviceItem[] sortedItems = Items.OrderBy(i => i, sorter).ToArray();
+            for (int i = 0; i < sortedItems.Length; i++)
             {
                 // Moves stop at the first hidden tile in sorted order. Tiles from there on keep
                 // their current positions.
-                if (tmp[i].IsVisible == false) break;
-                Items.Move(Items.IndexOf(tmp[i]), i);
+                if (sortedItems[i].IsVisible == false) break;
+                Items.Move(Items.IndexOf(sortedItems[i]), i);
             }
         }
 
@@ -212,8 +212,8 @@ namespace ConfiguratorBKU3200D.ViewModels
             BKUTypeSetting setting = SourceBKU.Type.Setting as BKUTypeSetting;
             // Offers unit numbers not yet taken. For example, with From = 1, Count = 4 and modules
             // 2 and 3 present, the choices are 1 and 4.
-            IEnumerable<SelectionItem<int>> items = Enumerable.Range(setting.RangeKLs.From, setting.RangeKLs.Count).Except(sourceBKU.KLs.Select(b => b.Number)).Select(i => new SelectionItem<int> { Value = i, Name = i.ToString() });
-            var requestNewNumber = CommonFunction.RequestChooseItem<SelectionItem<int>>("Копирование", "Выберете новый адрес:", items, items.FirstOrDefault());
+            IEnumerable<SelectionItem<int>> freeNumbers = Enumerable.Range(setting.RangeKLs.From, setting.RangeKLs.Count).Except(sourceBKU.KLs.Select(b => b.Number)).Select(i => new SelectionItem<int> { Value = i, Name = i.ToString() });
+            var requestNewNumber = CommonFunction.RequestChooseItem<SelectionItem<int>>("Копирование", "Выберете новый адрес:", freeNumbers, freeNumbers.FirstOrDefault());
             // A cancelled dialog ends the copy without any change.
             if (!requestNewNumber.Item1) return;
 

@@ -227,7 +227,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     // Size check, file read and validation run off the UI thread; any exception
                     // they throw resurfaces at the await below and lands in the catch, which
                     // clears FirmwareInfo.
-                    var task = Task.Run(() =>
+                    var firmware = await Task.Run(() =>
                     {
                         var fileInfo = new FileInfo(firmwareFileName);
                         // Files larger than MAXIMUM_BKU_MEMORY_SIZE (917504 bytes) are rejected
@@ -239,8 +239,6 @@ namespace ConfiguratorBKU3200D.ViewModels
                         byte[] data = File.ReadAllBytes(firmwareFileName);
                         return FirmwareValidator.Validate(data, settings.DeviceTypes);
                     });
-                    await task;
-                    var firmware = task.Result;
                     firmware.FileName = firmwareFileName;
                     FirmwareInfo = firmware;
                     // Lists every configured device type whose firmware Id matches the loaded
@@ -353,24 +351,24 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             try
             {
-                string firmwareFileName = string.Empty;
-                if (CommonFunction.RequestOpenFile("XML files (*.XML)|*.XML", out firmwareFileName))
+                string xmlFileName = string.Empty;
+                if (CommonFunction.RequestOpenFile("XML files (*.XML)|*.XML", out xmlFileName))
                 {
-                    var fileInfo = new FileInfo(firmwareFileName);
+                    var fileInfo = new FileInfo(xmlFileName);
                     if (fileInfo.Length > MAXIMUM_BKU_MEMORY_SIZE)
                     {
                         throw new IOException("Превышен лимит максимального размера прошивки.");
                     }
-                    byte[] data = File.ReadAllBytes(firmwareFileName);
+                    byte[] data = File.ReadAllBytes(xmlFileName);
                     // The backing field is written directly, so FileName is set on the new object
                     // before the property setter below raises the change notification.
                     firmwareInfo = new FirmwareData();
                     firmwareInfo.Data = data;
-                    FirmwareInfo.FileName = firmwareFileName;
+                    FirmwareInfo.FileName = xmlFileName;
                     FirmwareInfo = firmwareInfo;
 
                     AddLog("Конфигурационый файл для устройств " + string.Format("{0}, ", DeviceAddress) +
-                          string.Format("размер {0} байт, расположение {1}", FirmwareInfo.Data.Length, firmwareFileName));
+                          string.Format("размер {0} байт, расположение {1}", FirmwareInfo.Data.Length, xmlFileName));
                     // Upload and read stay disabled from construction until a configuration file
                     // has been opened successfully.
                     StartLoadButtonIsEnabled = true;

@@ -366,7 +366,7 @@ namespace ConfiguratorBKU3200D.ViewModels
         protected RequestBKYVersionReader RequestVer = new RequestBKYVersionReader();
         private async void RequestBKYVersion()
         {
-            RequestBKYVersionOptions RequestBKYVersionOption = null;
+            RequestBKYVersionOptions versionOptions = null;
             // Background polling loop that runs for the whole life of the view model. It is
             // started from the constructor through Task.Run and never exits.
             while (true)
@@ -378,11 +378,11 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     if (VersionBKY == null)
                     {
-                        if (RequestBKYVersionOption == null)
+                        if (versionOptions == null)
                         {
                             // The version is always asked of device address 1, whatever
                             // SelectedDeviceAddress holds.
-                            RequestBKYVersionOption = new RequestBKYVersionOptions()
+                            versionOptions = new RequestBKYVersionOptions()
                             {
                                 Modbus = modbus,
                                 DeviceAddress = 1,
@@ -390,17 +390,17 @@ namespace ConfiguratorBKU3200D.ViewModels
                         }
                     }
 
-                    if (RequestBKYVersionOption != null)
+                    if (versionOptions != null)
                     {
                         await Task.Run(() =>
                         {
-                            RequestVer.ReadVersion(RequestBKYVersionOption);
+                            RequestVer.ReadVersion(versionOptions);
                         });
 
                         // Once this is non-null the loop stops querying until VersionBKY is
                         // cleared. A failed read that leaves Version null makes the loop try again
                         // on the next pass.
-                        VersionBKY = RequestBKYVersionOption.Version;
+                        VersionBKY = versionOptions.Version;
 
                         // Event reading and XML upload are enabled only when the reported version
                         // string equals "2.1.5" exactly. Any other value, including an empty or
@@ -409,7 +409,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                         {
                             // Clearing the options makes the next query build a fresh options
                             // object. In the other branch the old object is kept and reused.
-                            RequestBKYVersionOption = null;
+                            versionOptions = null;
                             OnBusy("На БКУ установлена актуальная версия ПО. Функции считывания событий и загрузки XML файла в БКУ доступны.");
                             // The message stays on screen for six seconds before the commands are
                             // enabled. This sleep blocks the polling thread, not the UI thread.
@@ -514,9 +514,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                     // The current configuration is detached first, so a failed load leaves nothing
                     // open rather than a half-replaced configuration.
                     UpdateConfiguration(null);
-                    var task = manager.LoadAsync(fileName);
-                    await task;
-                    UpdateConfiguration(task.Result);
+                    UpdateConfiguration(await manager.LoadAsync(fileName));
                 }
                 catch (Exception e)
                 {
@@ -538,9 +536,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                 try
                 {
                     UpdateConfiguration(null);
-                    var task = manager.LoadAsync(fileName);
-                    await task;
-                    UpdateConfiguration(task.Result);
+                    UpdateConfiguration(await manager.LoadAsync(fileName));
                 }
                 catch (Exception e)
                 {
@@ -768,13 +764,13 @@ namespace ConfiguratorBKU3200D.ViewModels
             // closes it.
             if (dataExchangeWindow == null)
             {
-                var DataExchangeViewModel = new DataExchangeViewModel();
+                var dataExchangeViewModel = new DataExchangeViewModel();
                 // The view model subscribes to Modbus traffic only while the window exists.
                 // DataExchangeDialog_Closed removes the subscription again.
-                modbus.ExchangeEvent += DataExchangeViewModel.AddExchangeUnit;
+                modbus.ExchangeEvent += dataExchangeViewModel.AddExchangeUnit;
                 dataExchangeWindow = new DataExchangeViewerWindow()
                 {
-                    DataContext = DataExchangeViewModel,
+                    DataContext = dataExchangeViewModel,
                     Owner = Application.Current.MainWindow,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
                     Width = 600,
@@ -795,8 +791,8 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             if (dataExchangeWindow != null)
             {
-                var DataExchangeViewModel = dataExchangeWindow.DataContext as DataExchangeViewModel;
-                modbus.ExchangeEvent -= DataExchangeViewModel.AddExchangeUnit;
+                var dataExchangeViewModel = dataExchangeWindow.DataContext as DataExchangeViewModel;
+                modbus.ExchangeEvent -= dataExchangeViewModel.AddExchangeUnit;
                 dataExchangeWindow.Close();
                 // Clearing the field lets the next command open a new window.
                 dataExchangeWindow = null;
@@ -855,8 +851,8 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             try
             {
-                var helpFileName = new FileInfo(Settings.Default.ManualOlimpPath).FullName;
-                Process.Start(helpFileName);
+                var manualFileName = new FileInfo(Settings.Default.ManualOlimpPath).FullName;
+                Process.Start(manualFileName);
             }
             catch (Exception e)
             {
@@ -867,8 +863,8 @@ namespace ConfiguratorBKU3200D.ViewModels
         {
             try
             {
-                var helpFileName = new FileInfo(Settings.Default.ManualEasyStart).FullName;
-                Process.Start(helpFileName);
+                var manualFileName = new FileInfo(Settings.Default.ManualEasyStart).FullName;
+                Process.Start(manualFileName);
             }
             catch (Exception e)
             {

@@ -170,7 +170,7 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     foreach (var item in addedItems)
                     {
-                        if ((int)bkuType.Value == (int)BKUMode.MASTER)
+                        if (bkuType.Value == BKUMode.MASTER)
                         {
                             Configuration.AddMasterBKU(item.Value, 1, "");
                         }

@@ -187,7 +187,7 @@ namespace ConfiguratorBKU3200D.ViewModels
             var item = items[bku.Number];
             item.Address = bku.Address;
             // The label is the main unit part of the address.
-            item.Name = item.Name = $"{bku.Address.MainBKU}";
+            item.Name = $"{bku.Address.MainBKU}";
             item.Number = bku.Number;
             item.Image = bku.Type.Image;
             item.IsVisible = true;

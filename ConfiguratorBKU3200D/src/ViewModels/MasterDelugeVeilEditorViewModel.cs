@@ -51,11 +51,11 @@ namespace ConfiguratorBKU3200D.ViewModels
 
 					// Free numbers are the allowed range minus those in use. For example, From 1
 					// and Count 5 with curtains 2 and 4 give 1, 3 and 5.
-					var nees = Enumerable.Range(Configuration.Setting.RangeDelugeVeils.From, Configuration.Setting.RangeDelugeVeils.Count).Except(Configuration.DelugeVeils.Select(d => d.Number));
+					var freeNumbers = Enumerable.Range(Configuration.Setting.RangeDelugeVeils.From, Configuration.Setting.RangeDelugeVeils.Count).Except(Configuration.DelugeVeils.Select(d => d.Number));
 
-					foreach (var nee in nees)
+					foreach (var number in freeNumbers)
 					{
-						NotExistDelugeVeils.Add(new SelectionItem<int>() { Value = nee });
+						NotExistDelugeVeils.Add(new SelectionItem<int>() { Value = number });
 					}
 				}
 

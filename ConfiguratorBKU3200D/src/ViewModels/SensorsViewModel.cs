@@ -94,15 +94,15 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     // Min and Max throw InvalidOperationException when KLSettings is empty, so a
                     // configuration must describe at least one loop type.
-                    var fromSensorCount = configuration.Setting.KLSettings
+                    var minSensorNumber = configuration.Setting.KLSettings
                         .Select(i => i.RangeSensors.From).Min();
-                    var toSensorCount = configuration.Setting.KLSettings
+                    var maxSensorNumber = configuration.Setting.KLSettings
                         .Select(i => i.RangeSensors.To).Max();
 
                     // The keys run from the smallest From to the largest To, e.g. 1..127.
                     // SensorAdded, SensorRemoved and SelectedSensor index items by sensor number
                     // and throw KeyNotFoundException for a number outside these keys.
-                    foreach (var i in Enumerable.Range(fromSensorCount, toSensorCount - fromSensorCount + 1))
+                    foreach (var i in Enumerable.Range(minSensorNumber, maxSensorNumber - minSensorNumber + 1))
                     {
                         var itemControl = new DeviceControlViewModel
                         {
@@ -290,7 +290,7 @@ namespace ConfiguratorBKU3200D.ViewModels
 
             // On loop type 4 the detector numbers have to run from the range start without gaps.
             // Each change is checked against the set the loop would have afterwards.
-            if (SourceKL.Type.Id == 4) 
+            if (SourceKL.Type.Id == (int)KLTypeId.BKI) 
             {
                 // The chosen new number is added before the check, so a copy is refused when the
                 // number it lands on would leave a hole in the address sequence of this loop type.
@@ -340,7 +340,7 @@ namespace ConfiguratorBKU3200D.ViewModels
             if (MessageBoxWindow.Show("Удаление устройств", "Удалить выбранные устройства", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 return;
 
-            if (SourceKL.Type.Id == 4)
+            if (SourceKL.Type.Id == (int)KLTypeId.BKI)
             {
                 // The check uses the numbers that would remain after removal. If none remain,
                 // count stays zero and removing every detector is allowed.

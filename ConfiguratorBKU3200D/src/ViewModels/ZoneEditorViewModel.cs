@@ -63,16 +63,16 @@ namespace ConfiguratorBKU3200D.ViewModels
                 {
                     // Handlers are unsubscribed from the old configuration before the new one is
                     // stored, so events from a replaced configuration no longer edit these lists.
-                    configuration.DelugeVeilToZoneAttached -= new Models.Configuration.ConnectionZoneToDelugeVeilChangedHandler(Configuration_DelugeVeilToZoneAttached);
-                    configuration.DelugeVeilToZoneDetached -= new Models.Configuration.ConnectionZoneToDelugeVeilChangedHandler(Configuration_DelugeVeilToZoneDetached);
-                    configuration.SensorToZoneAttached -= new Models.Configuration.ZoneSensorChanged(Configuration_SensorToZoneAttached);
+                    configuration.DelugeVeilToZoneAttached -= Configuration_DelugeVeilToZoneAttached;
+                    configuration.DelugeVeilToZoneDetached -= Configuration_DelugeVeilToZoneDetached;
+                    configuration.SensorToZoneAttached -= Configuration_SensorToZoneAttached;
                 }
                 configuration = value;
                 if (configuration != null)
                 {
-                    configuration.DelugeVeilToZoneAttached += new Models.Configuration.ConnectionZoneToDelugeVeilChangedHandler(Configuration_DelugeVeilToZoneAttached);
-                    configuration.DelugeVeilToZoneDetached += new Models.Configuration.ConnectionZoneToDelugeVeilChangedHandler(Configuration_DelugeVeilToZoneDetached);
-                    configuration.SensorToZoneAttached += new Models.Configuration.ZoneSensorChanged(Configuration_SensorToZoneAttached); 
+                    configuration.DelugeVeilToZoneAttached += Configuration_DelugeVeilToZoneAttached;
+                    configuration.DelugeVeilToZoneDetached += Configuration_DelugeVeilToZoneDetached;
+                    configuration.SensorToZoneAttached += Configuration_SensorToZoneAttached; 
                 }
 
                 OnPropertyChanged(nameof(Configuration));

@@ -497,10 +497,10 @@ namespace ConfiguratorBKU3200D.ViewModels
         private void SortData()
         {
             if (SourceArea == null || Configuration == null) return;
-            var dataSource = Items.Select(i => i).OrderBy(i => i, sorter).ToArray();
+            var sortedItems = Items.OrderBy(i => i, sorter).ToArray();
             // This assumes visible items sort before hidden ones. The loop stops at the first
             // hidden entry, so hidden slots are never moved.
-            for (int i = 0; i < dataSource.Length && dataSource[i].IsVisible; i++) Items.Move(Items.IndexOf(dataSource[i]), i);
+            for (int i = 0; i < sortedItems.Length && sortedItems[i].IsVisible; i++) Items.Move(Items.IndexOf(sortedItems[i]), i);
         }
         #endregion
     }
